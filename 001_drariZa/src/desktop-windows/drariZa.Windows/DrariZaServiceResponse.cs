@@ -1,0 +1,29 @@
+using System.Text.Json.Serialization;
+
+namespace drariZa;
+
+public sealed class DrariZaServiceResponse
+{
+    [JsonPropertyName("ok")] public bool Ok { get; set; }
+    [JsonPropertyName("isRunning")] public bool IsRunning { get; set; }
+    [JsonPropertyName("message")] public string Message { get; set; }
+    [JsonPropertyName("state")] public string State { get; set; }
+    [JsonPropertyName("errorCode")] public string ErrorCode { get; set; }
+    [JsonPropertyName("lastError")] public string LastError { get; set; }
+    [JsonPropertyName("selectedTunName")] public string SelectedTunName { get; set; }
+    [JsonPropertyName("serviceHealth")] public string ServiceHealth { get; set; }
+    [JsonPropertyName("activeConfigDeviceId")] public int ActiveConfigDeviceId { get; set; }
+    [JsonPropertyName("launchMetadataAccepted")] public bool LaunchMetadataAccepted { get; set; }
+    [JsonPropertyName("connectIpProof")] public bool ConnectIpProof { get; set; }
+    [JsonPropertyName("connectIpFamilyMode")] public string ConnectIpFamilyMode { get; set; }
+    [JsonPropertyName("connectIpTunPresent")] public bool ConnectIpTunPresent { get; set; }
+    [JsonPropertyName("connectIpDns")] public bool ConnectIpDns { get; set; }
+    [JsonPropertyName("connectIpHttps")] public bool ConnectIpHttps { get; set; }
+    [JsonPropertyName("connectIpExpectedEgress")] public bool ConnectIpExpectedEgress { get; set; }
+    [JsonPropertyName("connectIpLeakFree")] public bool ConnectIpLeakFree { get; set; }
+    [JsonPropertyName("connectIpMasqueTx")] public long ConnectIpMasqueTx { get; set; }
+    [JsonPropertyName("connectIpMasqueRx")] public long ConnectIpMasqueRx { get; set; }
+    [JsonPropertyName("connectIpWintunTx")] public long ConnectIpWintunTx { get; set; }
+    [JsonPropertyName("connectIpWintunRx")] public long ConnectIpWintunRx { get; set; }
+    [JsonPropertyName("connectIpLastProtectedRxMsAgo")] public long ConnectIpLastProtectedRxMsAgo { get; set; }
+}
