@@ -2,6 +2,7 @@ using System.IO.Pipes;
 using System.ServiceProcess;
 using System.Text;
 using System.Text.Json;
+using TimeoutException = System.TimeoutException;
 
 namespace drariZa.Service;
 

@@ -5,16 +5,16 @@ namespace drariZa;
 public sealed class DrariZaServiceResponse
 {
     [JsonPropertyName("ok")] public bool Ok { get; set; }
-    [JsonPropertyName("isRunning")] public bool IsRunning { get; set; }
-    [JsonPropertyName("message")] public string Message { get; set; }
+    [JsonPropertyName("bypassMode")] public bool IsRunning { get; set; }
+    [JsonPropertyName("detail")] public string Message { get; set; }
     [JsonPropertyName("state")] public string State { get; set; }
-    [JsonPropertyName("errorCode")] public string ErrorCode { get; set; }
-    [JsonPropertyName("lastError")] public string LastError { get; set; }
-    [JsonPropertyName("selectedTunName")] public string SelectedTunName { get; set; }
-    [JsonPropertyName("serviceHealth")] public string ServiceHealth { get; set; }
-    [JsonPropertyName("activeConfigDeviceId")] public int ActiveConfigDeviceId { get; set; }
+    [JsonPropertyName("error_code")] public string ErrorCode { get; set; }
+    [JsonPropertyName("error")] public string LastError { get; set; }
+    [JsonPropertyName("selectedTun")] public string SelectedTunName { get; set; }
+    [JsonPropertyName("health")] public string ServiceHealth { get; set; }
+    [JsonPropertyName("active_config_device_id")] public int ActiveConfigDeviceId { get; set; }
     [JsonPropertyName("launchMetadataAccepted")] public bool LaunchMetadataAccepted { get; set; }
-    [JsonPropertyName("connectIpProof")] public bool ConnectIpProof { get; set; }
+    [JsonPropertyName("connectIpReady")] public bool ConnectIpProof { get; set; }
     [JsonPropertyName("connectIpFamilyMode")] public string ConnectIpFamilyMode { get; set; }
     [JsonPropertyName("connectIpTunPresent")] public bool ConnectIpTunPresent { get; set; }
     [JsonPropertyName("connectIpDns")] public bool ConnectIpDns { get; set; }
@@ -25,5 +25,5 @@ public sealed class DrariZaServiceResponse
     [JsonPropertyName("connectIpMasqueRx")] public long ConnectIpMasqueRx { get; set; }
     [JsonPropertyName("connectIpWintunTx")] public long ConnectIpWintunTx { get; set; }
     [JsonPropertyName("connectIpWintunRx")] public long ConnectIpWintunRx { get; set; }
-    [JsonPropertyName("connectIpLastProtectedRxMsAgo")] public long ConnectIpLastProtectedRxMsAgo { get; set; }
+    [JsonPropertyName("connectIpProtectedRxAgeMs")] public long ConnectIpLastProtectedRxMsAgo { get; set; }
 }
