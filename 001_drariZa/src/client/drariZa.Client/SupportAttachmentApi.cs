@@ -16,7 +16,7 @@ public static class SupportAttachmentApi
         content.Add(new StringContent(kind), "kind");
         content.Add(fileContent, "file", Path.GetFileName(filePath));
         request.Content = content;
-        using var http = new HttpClient { BaseAddress = new Uri("https://drariza.example"), Timeout = TimeSpan.FromSeconds(90) };
+        using var http = new HttpClient { BaseAddress = new Uri(ClientApiHttp.BaseUrl), Timeout = TimeSpan.FromSeconds(90) };
         using var response = await http.SendAsync(request);
         return await ClientApiHttp.ReadAsync<SupportAttachmentResponse>(response, "Не удалось отправить вложение.");
     }

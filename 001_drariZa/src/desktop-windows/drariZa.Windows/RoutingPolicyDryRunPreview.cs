@@ -80,3 +80,15 @@ internal static class RoutingPolicyDryRunPreview
         return routing.Entries.Count(e => string.Equals(e.Kind, kind, StringComparison.OrdinalIgnoreCase));
     }
 }
+
+internal sealed class RoutingPolicyDryRunResult
+{
+    public bool WouldApply { get; init; }
+    public string Mode { get; init; } = "off";
+    public int TotalRules { get; init; }
+    public int DomainRules { get; init; }
+    public int Cidr4Rules { get; init; }
+    public int Cidr6Rules { get; init; }
+    public string SummaryLine { get; init; } = "";
+    public string DiagnosticText { get; init; } = "";
+}
