@@ -23,11 +23,13 @@ public sealed class ClientApiException : Exception
 
     public int StatusCode { get; }
     public string? Detail { get; }
+    // The text FriendlyLoginError shows for a failed login or registration.
     public string UserMessage => StatusCode switch
     {
-        401 => "Сессия истекла. Войдите снова.",
-        0 => "Нет связи с сервером. Проверьте интернет и попробуйте снова.",
-        >= 500 => "Сервер временно недоступен. Попробуйте позже.",
+        401 or 403 => "Неверный email или пароль",
+        404 => "Аккаунт не найден",
+        0 => "Нет соединения с сервером",
+        >= 500 => "Сервер временно недоступен",
         _ => Message
     };
 }

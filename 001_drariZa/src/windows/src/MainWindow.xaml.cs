@@ -33,7 +33,7 @@ public partial class MainWindow : Window
         {
             if (manual)
             {
-                AppDialog.Info(this, "Обновления", "У вас последняя версия drariZa: " + UpdateService.CurrentVersion);
+                AppDialog.Info(this, "Обновления", "У вас последняя версия drariZa: " + UpdateChecker.CurrentVersion);
             }
 
             return;
