@@ -20,6 +20,9 @@ public class AppSettings
     public string ClientApiLastDeviceTitle { get; set; }
     public bool ClientApiLastAccessIsActive { get; set; }
     public int ClientApiLastAccessRemainingDays { get; set; }
+    public string ClientApiReferralCode { get; set; }
+    public int ClientApiPreferredCurrency { get; set; }
+    public decimal ClientApiDailyBurnForecastRub { get; set; }
 
     public int ClientApiSelectedDeviceId { get; set; }
     public string ClientApiSelectedDeviceName { get; set; }

@@ -10,8 +10,6 @@ namespace drariZa;
 
 public partial class MainWindow
 {
-    private bool _updatingHomeDeviceSelection;
-
     private void RefreshHomeDeviceSelector(IEnumerable<ClientDevice> devices)
     {
         _updatingHomeDeviceSelection = true;
@@ -162,7 +160,7 @@ public partial class MainWindow
         if (string.IsNullOrWhiteSpace(CurrentClientToken()))
         {
             await LoginClientAccountAsync();
-            await RefreshHomeDevicesFromApiAsync(openDevicesPageAfter: false);
+            await RefreshHomeDevicesFromApiAsync(showErrors: false);
             return;
         }
 
@@ -217,7 +215,7 @@ public partial class MainWindow
             return;
 
         await CreateActivateAndImportDeviceAsync(token, new ClientUser { BalanceRub = _appSettings.ClientApiBalanceRub });
-        await RefreshHomeDevicesFromApiAsync(openDevicesPageAfter: false);
+        await RefreshHomeDevicesFromApiAsync(showErrors: false);
         SetMainBusy(false, null);
         UpdateUi();
     }
@@ -230,7 +228,7 @@ public partial class MainWindow
             if (string.IsNullOrWhiteSpace(token))
             {
                 await LoginClientAccountAsync();
-                await RefreshHomeDevicesFromApiAsync(openDevicesPageAfter: false);
+                await RefreshHomeDevicesFromApiAsync(showErrors: false);
                 return;
             }
 
@@ -256,7 +254,7 @@ public partial class MainWindow
                 return;
             }
 
-            var profile = await ImportDeviceConfigAsync(token, option.Device, autoCreateIfNoDevices: false);
+            var profile = await ImportDeviceConfigAsync(token, option.Device, showSuccess: false);
             StatusBlock.Text = profile != null ? "Настройки устройства загружены. Можно подключаться." : "Не удалось загрузить настройки устройства";
             UpdateUi();
         }

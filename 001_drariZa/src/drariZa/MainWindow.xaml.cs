@@ -53,7 +53,7 @@ namespace drariZa
         private const int SidePanelAnimationMs = 190;
         private const string AutostartRegistryPath = @"Software\Microsoft\Windows\CurrentVersion\Run";
         private const string AutostartValueName = "drariZa";
-        private const string MinimizedArgument = "--minimized";
+        internal const string MinimizedArgument = "--minimized";
         private DateTime _sidePanelAnimationStartedAt;
         private double _sidePanelAnimationFrom;
         private double _sidePanelAnimationTo;
@@ -77,7 +77,7 @@ namespace drariZa
         private readonly ObservableCollection<VlessProfile> _profiles = new();
         private readonly ObservableCollection<HomeDeviceOption> _homeDeviceOptions = new();
         private readonly ObservableCollection<HomeDeviceOption> _homeDevicePickerOptions = new();
-        private bool _sidePanelExpanded = true;
+        private bool _sidePanelExpanded;
         private DateTimeOffset _desiredVpnRecoveryNextAttemptAt = DateTimeOffset.MinValue;
 
         public MainWindow()
@@ -100,7 +100,7 @@ namespace drariZa
             LoadSettings();
             RefreshProfileList();
             HomeDeviceList.ItemsSource = _homeDevicePickerOptions;
-            RefreshHomeDeviceSelector();
+            RefreshHomeDeviceSelector(Array.Empty<ClientDevice>());
             ApplySafeModeUi();
             UpdateUi();
             RenderDashboardParityFromCache();

@@ -1,4 +1,3 @@
-using BrilaNor.Shared;
 namespace drariZa;
 public partial class MainWindow
 {
@@ -7,6 +6,7 @@ public partial class MainWindow
         public string Title { get; set; } = "";
         public string Subtitle { get; set; } = "";
         public ClientDevice? Device { get; set; }
+        public int DeviceId => Device?.Id ?? 0;
         public bool IsSectionHeader { get; set; }
         public bool IsAddNew { get; set; }
     }

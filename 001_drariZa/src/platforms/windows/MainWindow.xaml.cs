@@ -623,43 +623,6 @@ public partial class MainWindow
         }
     }
 
-    async Task LoginClientAccountAsync()
-    {
-        var dlg = new LoginWindow(_appSettings.ClientApiEmail ?? "")
-        {
-            Owner = this
-        };
-
-        var result = dlg.ShowDialog();
-        if (result != true) return;
-
-        try
-        {
-            StatusBlock.Text = "Выполняю вход...";
-            var response = await _clientApi.LoginAsync(dlg.Email, dlg.Password, System.Environment.MachineName);
-            SaveClientAccount(response.AccessToken ?? "", response.User);
-
-            StatusBlock.Text = "Загружаю список устройств...";
-            var sync = await _clientApi.GetDevicesSyncAsync(response.AccessToken ?? "");
-            FillImportedProfilesFromDevices(sync.Devices);
-            SaveDeviceAccessSummary(sync.Devices);
-
-            ShowHomePage();
-
-            var count = sync.Devices.Count;
-            AppDialog.Info(this, "Вход выполнен", "Вход выполнен.\n\n" + BalanceReceivedText() + "\n\nУстройств найдено: " + count.ToString() + "\nDetail: " + BalanceDiagnosticsText());
-        }
-        catch (Exception ex)
-        {
-            StatusBlock.Text = "Ошибка входа";
-            AppDialog.Warning(this, "Вход", FriendlyLoginError(ex));
-        }
-        finally
-        {
-            UpdateUi();
-        }
-    }
-
     static string FriendlyLoginError(Exception ex)
     {
         if (ex is ClientApiException apiEx)

@@ -863,7 +863,7 @@ public partial class MainWindow : Window
             _appSettings.WindowsConnectIpActiveClientInstanceId ?? _appSettings.WindowsConnectIpClientInstanceId,
             _appSettings.WindowsConnectIpActiveSessionId,
             reason,
-            preferActiveState: true);
+            clearStored: true);
     }
 
     private async Task ReleaseWindowsConnectIpLaunchSessionAsync(WindowsConnectIpLaunchMetadata metadata, string reason)
@@ -874,7 +874,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        await ReleaseWindowsConnectIpSessionAsync(metadata.ClientInstanceId, metadata.SessionId, reason, preferActiveState: false);
+        await ReleaseWindowsConnectIpSessionAsync(metadata.ClientInstanceId, metadata.SessionId, reason, clearStored: false);
     }
 
     private async Task<bool> RetryWindowsConnectIpV2ReleaseIfNeededAsync()
