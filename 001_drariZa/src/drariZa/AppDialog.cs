@@ -4,7 +4,8 @@ public enum AppDialogChoice
 {
     Cancel,
     Primary,
-    Secondary
+    Secondary,
+    Tertiary
 }
 
 public enum AppDialogKind
