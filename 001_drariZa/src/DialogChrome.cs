@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -165,17 +167,20 @@ internal static class DialogChrome
         return input;
     }
 
-    // A list whose double click means OK.
-    public static ListBox List(Window window, System.Collections.IEnumerable items, Func<bool> onOk)
+    // One line per item, the first selected; a double click means OK. Selected(list, items) reads the pick back.
+    public static ListBox List<T>(Window window, IList<T> items, Func<T, string> line, int selected = 0)
     {
-        var list = Input(new ListBox { ItemsSource = items, MaxHeight = 320, SelectedIndex = 0 });
+        var list = Input(new ListBox { ItemsSource = items.Select(line).ToList(), MaxHeight = 320, SelectedIndex = selected });
         list.MouseDoubleClick += (_, _) =>
         {
-            if (list.SelectedItem != null && onOk())
+            if (list.SelectedIndex >= 0)
                 window.DialogResult = true;
         };
         return list;
     }
+
+    public static T? Selected<T>(ListBox list, IList<T> items) where T : class
+        => list.SelectedIndex >= 0 ? items[list.SelectedIndex] : null;
 
     public static StackPanel Stack(params UIElement[] children)
     {
