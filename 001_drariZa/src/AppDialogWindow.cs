@@ -29,7 +29,8 @@ public static class AppDialog
 
         Button Answer(string text, bool primary, AppDialogChoice choice)
         {
-            var button = Button(text, primary, Math.Max(96, 24 + text.Length * 8));
+            var button = Button(text, primary, double.NaN);
+            button.MinWidth = 96;
             button.Click += (_, _) =>
             {
                 result = choice;
@@ -70,7 +71,7 @@ public static class AppDialog
             Content = new TextBlock { Text = message, FontSize = 14, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(2, 0, 2, 0) }
         };
 
-        Build(window, title, "drariZa", 500, body, icon,
+        Build(window, title, "drariZa", 540, body, icon,
             Answer(cancelText, false, AppDialogChoice.Tertiary),
             Answer(secondaryText, false, AppDialogChoice.Secondary),
             Answer(primaryText, true, AppDialogChoice.Primary));
