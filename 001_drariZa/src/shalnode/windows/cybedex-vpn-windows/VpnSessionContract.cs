@@ -26,6 +26,48 @@ internal sealed class WindowsConnectIpSessionPayload
     public string ClientInstanceId { get; set; } = "";
 }
 
+internal sealed class WindowsConnectIpV2SessionPayload
+{
+    [JsonPropertyName("contract_version")]
+    public int ContractVersion { get; set; }
+
+    [JsonPropertyName("vpn_session_id")]
+    public string VpnSessionId { get; set; } = "";
+
+    [JsonPropertyName("attempt_id")]
+    public string AttemptId { get; set; } = "";
+
+    [JsonPropertyName("client_instance_id")]
+    public string ClientInstanceId { get; set; } = "";
+
+    [JsonPropertyName("readiness")]
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    public WindowsConnectIpReadinessProof? Readiness { get; set; }
+
+    [JsonPropertyName("stop_reason")]
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    public string? StopReason { get; set; }
+
+    [JsonPropertyName("payload_logged")]
+    public bool PayloadLogged { get; set; }
+
+    public static WindowsConnectIpV2SessionPayload Create(
+        string clientInstanceId,
+        WindowsConnectIpV2SessionIdentity identity,
+        WindowsConnectIpReadinessProof? readiness,
+        string? stopReason)
+        => new()
+        {
+            ContractVersion = identity.ContractVersion,
+            VpnSessionId = identity.VpnSessionId,
+            AttemptId = identity.AttemptId,
+            ClientInstanceId = clientInstanceId,
+            Readiness = readiness,
+            StopReason = string.IsNullOrWhiteSpace(stopReason) ? null : stopReason,
+            PayloadLogged = false
+        };
+}
+
 public sealed class WindowsConnectIpFallbackResolution
 {
     public bool Ok { get; init; }
@@ -246,8 +288,10 @@ public static class WindowsConnectIpContract
     public const string ChangeSessionPlanPath = "/v1/billing/vpn-session-plan/change";
     public const string ActiveSessionsPath = "/v1/billing/vpn-active-sessions";
 
+    public const string GoApiBaseUrlEnvironmentVariable = "DRARIZA_GO_API_BASE_URL";
+
     public static string BuildGoApiUrl(string path)
-        => GoApiBaseUrl.TrimEnd('/') + "/" + path.TrimStart('/');
+        => (Environment.GetEnvironmentVariable(GoApiBaseUrlEnvironmentVariable) is { } configured && !string.IsNullOrWhiteSpace(configured) ? configured.Trim() : GoApiBaseUrl).TrimEnd('/') + "/" + path.TrimStart('/');
 
     public static bool SessionFirstBillingEnabled
         => string.Equals(ApiProfile, "windows_connectip_v2", StringComparison.Ordinal);
