@@ -19,8 +19,8 @@ public static class WindowsRouteSnapshotParser
         if (response is null) { error = "route_snapshot_missing"; return false; }
         if (normalizedClientInstanceId == "") { error = "client_instance_id_missing"; return false; }
         var route = string.IsNullOrWhiteSpace(response.SelectedRoute)
-            ? response.Routes.FirstOrDefault()
-            : response.Routes.FirstOrDefault(item => string.Equals(item.RouteId, response.SelectedRoute, StringComparison.Ordinal));
+            ? response.Routes?.FirstOrDefault()
+            : response.Routes?.FirstOrDefault(item => string.Equals(item.RouteId, response.SelectedRoute, StringComparison.Ordinal));
         if (route is null || string.IsNullOrWhiteSpace(route.RouteId)) { error = "route_snapshot_route_missing"; return false; }
         var endpoint = route.Endpoint ?? response.SelectedEndpoint;
         if (endpoint is null || string.IsNullOrWhiteSpace(endpoint.Host) || endpoint.UdpPort is < 1 or > 65535)
