@@ -11,7 +11,7 @@ using System.Net.Http;
 
 namespace drariZa 
 {
-    public sealed class WindowsAccessApi : IWindowsAccessRuntimeApi, IWindowsAccessRdpApi {
+    public sealed class WindowsAccessApi : IWindowsAccessRuntimeApi, IWindowsAccessRdpApi, IWindowsAccessEnrollmentClient {
         private static readonly HttpClient DefaultHttp = new() { Timeout = TimeSpan.FromSeconds(20) };
         private static readonly JsonSerializerOptions JsonOptions = new() { PropertyNameCaseInsensitive = false };
         private static readonly TimeSpan MaximumRdpGrantLifetime = TimeSpan.FromMinutes(2);
