@@ -16,8 +16,9 @@ internal sealed class WindowsRemoteDirectHost : IAsyncDisposable {
     private readonly TcpListener listener;
     private readonly WindowsRemoteDirectOffer offer;
     private readonly WindowsRemoteDirectAnswer answer;
+    private readonly DateTimeOffset streamExpiresAt;
     private int disposed;
-    private WindowsRemoteDirectHost(TcpListener listener, WindowsRemoteDirectOffer offer, WindowsRemoteDirectAnswer answer) { this.listener = listener; this.offer = offer; this.answer = answer; }
+    private WindowsRemoteDirectHost(TcpListener listener, WindowsRemoteDirectOffer offer, WindowsRemoteDirectAnswer answer, DateTimeOffset streamExpiresAt) { this.listener = listener; this.offer = offer; this.answer = answer; this.streamExpiresAt = streamExpiresAt; }
     internal WindowsRemoteDirectAnswer Answer => answer;
     internal static WindowsRemoteDirectHost Open(WindowsRemoteDirectOffer offer, WindowsRemoteSessionSnapshot session, DateTimeOffset now) {
         if (offer is null || session is null || offer.SessionId != session.SessionId || offer.Generation != session.TransportGeneration) throw new ArgumentException("remote_offer_binding_invalid");
@@ -28,7 +29,7 @@ internal sealed class WindowsRemoteDirectHost : IAsyncDisposable {
             DateTimeOffset expires = now.ToUniversalTime().AddSeconds(90);
             if (expires > session.GrantExpiresAt) expires = session.GrantExpiresAt;
             var result = new WindowsRemoteDirectAnswer(session.SessionId, session.TransportGeneration, expires, candidates, secret);
-            CryptographicOperations.ZeroMemory(secret); return new WindowsRemoteDirectHost(listener, offer, result);
+            CryptographicOperations.ZeroMemory(secret); return new WindowsRemoteDirectHost(listener, offer, result, session.GrantExpiresAt);
         } catch { listener.Stop(); throw; }
     }
     private static TcpListener OpenListener() {
@@ -54,7 +55,7 @@ internal sealed class WindowsRemoteDirectHost : IAsyncDisposable {
                     throw new IOException("remote_peer_rejected");
                 await WindowsRemoteDirectTransport.AuthenticateHostAsync(client.GetStream(), offer, answer, timeout.Token);
                 listener.Stop();
-                var authenticated = WindowsRemoteDirectTransport.Own(client, answer.Generation, answer.ExpiresAt, termination);
+                var authenticated = WindowsRemoteDirectTransport.Own(client, answer.Generation, streamExpiresAt, termination);
                 client = null;
                 return authenticated;
             } catch (Exception caught) when (!timeout.IsCancellationRequested && caught is IOException or SocketException or CryptographicException) {
@@ -83,7 +84,7 @@ internal static class WindowsRemoteDirectTransport {
             .DistinctBy(value => value.Address).Take(16).Select(value => new WindowsRemoteDirectCandidate(value.Address, port)).ToArray();
         return values.Length == 0 ? throw new IOException("remote_direct_candidate_unavailable") : values;
     }
-    internal static async Task<WindowsRemoteAuthenticatedSocket> ConnectAsync(WindowsRemoteDirectOffer offer, WindowsRemoteDirectAnswer answer, Task<WindowsRdpBridgeTermination> termination, CancellationToken cancellationToken) {
+    internal static async Task<WindowsRemoteAuthenticatedSocket> ConnectAsync(WindowsRemoteDirectOffer offer, WindowsRemoteDirectAnswer answer, DateTimeOffset streamExpiresAt, Task<WindowsRdpBridgeTermination> termination, CancellationToken cancellationToken) {
         if (offer is null || answer is null || offer.SessionId != answer.SessionId || offer.Generation != answer.Generation) throw new ArgumentException("remote_answer_binding_invalid");
         Exception? last = null;
         foreach (var candidate in answer.Candidates) {
@@ -96,7 +97,7 @@ internal static class WindowsRemoteDirectTransport {
                 attempt.CancelAfter(remaining < TimeSpan.FromSeconds(5) ? remaining : TimeSpan.FromSeconds(5));
                 await client.ConnectAsync(candidate.Address, candidate.Port, attempt.Token);
                 await AuthenticateClientAsync(client.GetStream(), offer, answer, attempt.Token);
-                var authenticated = Own(client, answer.Generation, answer.ExpiresAt, termination);
+                var authenticated = Own(client, answer.Generation, streamExpiresAt, termination);
                 client = null;
                 return authenticated;
             } catch (Exception caught) when (caught is SocketException or IOException or OperationCanceledException or CryptographicException) {

@@ -246,6 +246,7 @@ public enum WindowsRdpBridgeTermination
     TransportClosed,
     LaunchFailed,
     PeerRejected,
+    HostPathMismatch,
     CleanupFailed
 }
 

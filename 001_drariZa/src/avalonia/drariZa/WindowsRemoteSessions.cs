@@ -256,3 +256,26 @@ public sealed class WindowsRemoteSignalPublishResult
     public WindowsRemoteSessionSnapshot Session { get; }
     public ulong Cursor { get; }
 }
+
+public sealed class WindowsRemoteIceServer
+{
+    internal WindowsRemoteIceServer(IReadOnlyList<string> urls, string username, string credential)
+    {
+        Urls = (urls ?? Array.Empty<string>()).ToArray();
+        Username = username ?? "";
+        Credential = credential ?? "";
+    }
+
+    public IReadOnlyList<string> Urls { get; }
+    public string Username { get; }
+    public string Credential { get; }
+}
+
+internal sealed class WindowsRemoteIceServerWire
+{
+    [JsonPropertyName("urls")] public List<string> Urls { get; set; } = [];
+    [JsonPropertyName("username")] public string Username { get; set; } = "";
+    [JsonPropertyName("credential")] public string Credential { get; set; } = "";
+
+    internal WindowsRemoteIceServer Snapshot() => new(Urls, Username, Credential);
+}

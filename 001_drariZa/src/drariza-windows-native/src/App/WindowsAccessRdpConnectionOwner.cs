@@ -41,7 +41,7 @@ public sealed class WindowsAccessRdpConnectionOwner
         progress?.Report(WindowsAccessRdpConnectionStage.Ended);
     }
 
-    async Task<string> AuthorizePrivateNameAsync(string targetAccessDeviceId, CancellationToken cancellationToken)
+    internal async Task<string> AuthorizePrivateNameAsync(string targetAccessDeviceId, CancellationToken cancellationToken)
     {
         var bearerToken = WindowsAccessContract.RequireBearerToken(bearerTokenProvider());
         try {
@@ -141,6 +141,7 @@ public sealed class WindowsAccessRdpDeviceOption
     internal string DeviceClass { get; }
     public string DisplayName { get; }
     public string DeviceTypeDisplay => WindowsAccessRdpConnectStrings.DeviceTypeFor(Platform);
+    public override string ToString() => $"{DisplayName} · {DeviceTypeDisplay}";
 }
 
 public sealed class WindowsAccessRdpDirectorySnapshot
@@ -202,7 +203,9 @@ public sealed class WindowsAccessRdpConnectOwner
         "rdp_grant_invalid",
         "rdp_grant_expired",
         "rdp_grant_consumed",
-        "rdp_grant_binding_invalid"
+        "rdp_grant_binding_invalid",
+        "remote_peer_device_unavailable",
+        "remote_local_access_device_unavailable"
     }, StringComparer.Ordinal);
     long directoryRevision;
     HashSet<string> currentTargets = new(StringComparer.Ordinal);

@@ -37,7 +37,7 @@ public sealed class WindowsRemoteGateway
         this.localDevice = localDevice ?? throw new ArgumentNullException(nameof(localDevice));
         WindowsAccessContract.ValidateDevice(localDevice);
         if (localDevice.TrustState != "trusted" || localDevice.KeyEpoch != identity.Descriptor.KeyMaterial.KeyEpoch)
-            throw new InvalidOperationException("remote_local_access_device_unavailable");
+            throw new WindowsAccessApiException(null, "remote_local_access_device_unavailable");
         this.sequences = sequences ?? throw new ArgumentNullException(nameof(sequences));
         this.now = now ?? (() => DateTimeOffset.UtcNow);
     }
