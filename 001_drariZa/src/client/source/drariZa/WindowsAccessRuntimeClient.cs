@@ -216,3 +216,167 @@ public sealed class WindowsAccessRuntimeSchedule
         }
     }
 }
+
+/// <summary>
+/// The runtime heartbeat: while this PC is enrolled and trusted, publishes its observed capabilities
+/// (<c>rdp_client</c>, <c>rdp_host</c>) so that it shows online to the account's other devices.
+/// </summary>
+public sealed class WindowsAccessRuntimeClient
+{
+    private readonly Func<string> bearerTokenProvider;
+    private readonly WindowsAccessIdentity identity;
+    private readonly IWindowsAccessRuntimeApi api;
+    private readonly WindowsAccessActionCoordinator actionCoordinator;
+    private readonly IReadOnlyList<IWindowsAccessCapabilitySource> sources;
+    private readonly WindowsAccessRuntimeSchedule schedule;
+    private readonly object gate = new();
+    private CancellationTokenSource? stop;
+    private Task? loop;
+
+    public WindowsAccessRuntimeClient(
+        Func<string> bearerTokenProvider,
+        WindowsAccessIdentity identity,
+        IWindowsAccessRuntimeApi api,
+        WindowsAccessActionCoordinator actionCoordinator,
+        IReadOnlyList<IWindowsAccessCapabilitySource> sources,
+        WindowsAccessRuntimeSchedule? schedule = null)
+    {
+        this.bearerTokenProvider = bearerTokenProvider ?? throw new ArgumentNullException(nameof(bearerTokenProvider));
+        this.identity = identity ?? throw new ArgumentNullException(nameof(identity));
+        this.api = api ?? throw new ArgumentNullException(nameof(api));
+        this.actionCoordinator = actionCoordinator ?? throw new ArgumentNullException(nameof(actionCoordinator));
+        this.sources = sources ?? throw new ArgumentNullException(nameof(sources));
+        this.schedule = schedule ?? new WindowsAccessRuntimeSchedule();
+    }
+
+    public static WindowsAccessRuntimeClient CreateForCurrentUser() =>
+        new(ReadCurrentBearerToken,
+            WindowsAccessIdentity.OpenOrCreate(),
+            new WindowsAccessApi(),
+            WindowsAccessActionCoordinator.Shared,
+            new IWindowsAccessCapabilitySource[] { new WindowsRdpClientCapabilitySource(), new WindowsRdpAccessCapabilitySource() });
+
+    public void Start()
+    {
+        lock (gate)
+        {
+            if (loop is not null) return;
+            stop = new CancellationTokenSource();
+            var token = stop.Token;
+            loop = Task.Run(() => RunAsync(token));
+        }
+    }
+
+    public async Task StopAsync()
+    {
+        Task? running;
+        lock (gate)
+        {
+            stop?.Cancel();
+            running = loop;
+            loop = null;
+        }
+        if (running is not null) await running;
+    }
+
+    private async Task RunAsync(CancellationToken cancellationToken)
+    {
+        var installationId = identity.Descriptor.AccessInstallationId;
+        var failures = 0;
+        while (!cancellationToken.IsCancellationRequested)
+        {
+            WindowsAccessHeartbeatRound round;
+            try
+            {
+                round = await RunOnceAsync(cancellationToken);
+                failures = 0;
+            }
+            catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+            {
+                return;
+            }
+            catch
+            {
+                round = new WindowsAccessHeartbeatRound(schedule.RetryDelay(installationId, failures), null);
+                failures = Math.Min(failures + 1, 10);
+            }
+            try
+            {
+                await WaitAsync(round, cancellationToken);
+            }
+            catch (OperationCanceledException)
+            {
+                return;
+            }
+        }
+    }
+
+    /// <summary>One round: the token, this PC's enrollment, its capabilities, then a signed heartbeat.</summary>
+    internal async Task<WindowsAccessHeartbeatRound> RunOnceAsync(CancellationToken cancellationToken)
+    {
+        var bearerToken = bearerTokenProvider();
+        if (string.IsNullOrWhiteSpace(bearerToken))
+            return new WindowsAccessHeartbeatRound(schedule.DormantInterval, null);
+        try
+        {
+            var status = await api.InspectAsync(bearerToken, identity.Descriptor, cancellationToken);
+            var device = status.Device;
+            if (status.State != "enrolled" || device is null || device.TrustState != "trusted" ||
+                device.KeyEpoch != identity.Descriptor.KeyMaterial.KeyEpoch)
+                return new WindowsAccessHeartbeatRound(schedule.DormantInterval, null);
+            var names = Observe();
+            var runtime = await api.GetRuntimeAsync(bearerToken, device.AccessDeviceId, cancellationToken);
+            var serverNow = DateTimeOffset.FromUnixTimeMilliseconds(runtime.ServerTimeUnixMilliseconds);
+            var published = runtime.Capabilities.Where(value => value.Active).Select(value => value.Name).OrderBy(value => value, StringComparer.Ordinal);
+            var revision = Math.Max(1L, runtime.CapabilityRevision);
+            if (runtime.CapabilityRevision > 0 && !published.SequenceEqual(names, StringComparer.Ordinal)) revision++;
+
+            WindowsAccessRuntimeSnapshot snapshot;
+            await using (var action = await actionCoordinator.EnterAsync(cancellationToken))
+            {
+                var point = action.Next(runtime.Presence?.Sequence ?? 0, serverNow);
+                var request = WindowsAccessApi.BuildRuntimeHeartbeatRequest(identity, device, point.Sequence, point.ObservedAt,
+                    revision, names, schedule.CapabilityTtl);
+                snapshot = await api.PublishRuntimeAsync(bearerToken, request, cancellationToken);
+                action.Commit(point);
+            }
+            var presence = snapshot.Presence;
+            var lease = presence is null ? (TimeSpan?)null
+                : TimeSpan.FromMilliseconds(presence.OnlineUntilUnixMilliseconds - presence.LastSeenAtUnixMilliseconds);
+            return new WindowsAccessHeartbeatRound(schedule.HeartbeatDelay(identity.Descriptor.AccessInstallationId, lease), names);
+        }
+        finally
+        {
+            bearerToken = "";
+        }
+    }
+
+    private string[] Observe() =>
+        sources.SelectMany(source => source.Observe().CapabilityNames)
+            .Distinct(StringComparer.Ordinal)
+            .OrderBy(value => value, StringComparer.Ordinal)
+            .ToArray();
+
+    /// <summary>Sleeps until the next heartbeat, probing the sources meanwhile; a changed capability set ends the wait early.</summary>
+    private async Task WaitAsync(WindowsAccessHeartbeatRound round, CancellationToken cancellationToken)
+    {
+        var due = DateTimeOffset.UtcNow + round.Delay;
+        while (true)
+        {
+            var left = due - DateTimeOffset.UtcNow;
+            if (left <= TimeSpan.Zero) return;
+            if (round.Published is null)
+            {
+                await Task.Delay(left, cancellationToken);
+                return;
+            }
+            await Task.Delay(left < schedule.ProbeInterval ? left : schedule.ProbeInterval, cancellationToken);
+            if (!Observe().SequenceEqual(round.Published, StringComparer.Ordinal)) return;
+        }
+    }
+
+    private static string ReadCurrentBearerToken() =>
+        TokenProtector.Unprotect(new SettingsManager().Load()?.ClientApiTokenProtected);
+}
+
+internal sealed record WindowsAccessHeartbeatRound(TimeSpan Delay, IReadOnlyList<string>? Published);
