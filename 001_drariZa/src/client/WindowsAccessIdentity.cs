@@ -94,7 +94,7 @@ public sealed class WindowsAccessIdentity
         {
             CryptographicOperations.ZeroMemory(privateKey);
             CryptographicOperations.ZeroMemory(plain);
-            File.Delete(temporary);
+            if (File.Exists(temporary)) File.Delete(temporary);
         }
     }
 
