@@ -28,7 +28,23 @@ public partial class MainWindow : Window
 
             await Task.Run(() =>
             {
-                xrayJson = XrayConfigBuilder.BuildFromVless(profile);
+                xrayJson = XrayConfigFactory.Build(profile);
+                var serverIp = ResolveAddressForRoute(string.IsNullOrWhiteSpace(profile.RouteAddress) ? profile.Address : profile.RouteAddress);
+                if (!_serviceClient.EnsureServiceReadyAsync(8000).GetAwaiter().GetResult())
+                {
+                    _serviceModeAvailable = false;
+                    try { _manager.Start(xrayJson, serverIp); }
+                    catch (TunnelStartupException startupEx) { throw new Exception($"error_code={startupEx.Code}\n{startupEx.Message}", startupEx); }
+                    return;
+                }
+
+                var response = _serviceClient.ConnectAsync(xrayJson, serverIp, profile.ClientDeviceId, WindowsVpnLaunchPolicy.LegacyRouteMode, IsWindowsLegacyFallbackAllowed(), 60000).GetAwaiter().GetResult()
+                    ?? throw new Exception("Служба drariZa не ответила на запуск VPN.");
+                _serviceModeAvailable = true;
+                _serviceIsRunning = response.IsRunning;
+                _serviceActiveConfigDeviceId = response.ActiveConfigDeviceId;
+                if (!response.Ok)
+                    throw new Exception($"drariZa Service вернул ошибку:\nerror_code={response.ErrorCode}\n{response.LastError}");
             });
 
             await Task.Delay(50);

@@ -31,6 +31,10 @@ public sealed class DrariZaServiceClient
 
     public Task<DrariZaServiceResponse?> RepairVpnAsync() => SendAsync(new { command = "repair-vpn" }, 30000);
 
+    /// <summary>The legacy Xray start; the service answers once CoreManager has started or failed.</summary>
+    public Task<DrariZaServiceResponse?> ConnectAsync(string xrayConfig, string serverIp, int deviceId, string routeMode, bool legacyLaunchAllowed, int timeoutMs)
+        => SendAsync(new { command = "connect", xrayConfig, serverIp, deviceId, routeMode, legacyLaunchAllowed }, timeoutMs);
+
     /// <summary>
     /// Hands the launch metadata to the service, which answers "starting" at once, then polls <c>status</c> until the
     /// CONNECT-IP proof is ready, the start fails, or <paramref name="timeoutMs"/> passes.
