@@ -24,8 +24,34 @@ public sealed class DevicePickerWindow : Window
             DialogResult = true;
         };
 
-        Build(this, "Мои устройства", "доступ из личного кабинета", 500,
+        // Checks the selected device's access through a short local xray run.
+        var check = Button("Проверить", false, 100);
+        check.Click += async (_, _) =>
+        {
+            if (SelectedDevice is not { } device)
+                return;
+            check.IsEnabled = false;
+            try
+            {
+                var profile = (await api.DeviceConfigAsync(token, device.Id)).Profile;
+                var result = await DeviceHealthChecker.CheckAsync(string.IsNullOrWhiteSpace(profile?.VlessUri) ? profile?.QrPayload ?? "" : profile.VlessUri);
+                if (result.Ok)
+                    AppDialog.Info(this, "Проверка доступа", result.Message);
+                else
+                    AppDialog.Warning(this, "Проверка доступа", (result.Message + "\n\n" + result.Details).Trim());
+            }
+            catch (Exception ex)
+            {
+                AppDialog.Warning(this, "Проверка доступа", ex.Message);
+            }
+            finally
+            {
+                check.IsEnabled = true;
+            }
+        };
+
+        Build(this, "Мои устройства", "доступ из личного кабинета", 540,
             Stack(Label("Выберите устройство, доступ которого загрузить на этот компьютер, или создайте новое."), _list),
-            create, Cancel(this), Ok(this, "Загрузить", () => SelectedDevice != null));
+            create, check, Cancel(this), Ok(this, "Загрузить", () => SelectedDevice != null));
     }
 }

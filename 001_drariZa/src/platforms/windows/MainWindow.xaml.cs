@@ -194,7 +194,7 @@ public partial class MainWindow
     {
         SetActiveNav("account");
         try { HomePage.Visibility = WpfVisibility.Collapsed; } catch { }
-        try { AccountPage.Visibility = WpfVisibility.Collapsed; } catch { }
+        try { AccountPage.Visibility = WpfVisibility.Visible; } catch { }
         try { ServicePage.Visibility = WpfVisibility.Collapsed; } catch { }
         try { DevicesPage.Visibility = WpfVisibility.Collapsed; } catch { }
         try { AddPage.Visibility = WpfVisibility.Collapsed; } catch { }

@@ -578,6 +578,7 @@ public partial class MainWindow : Window
     private void RememberActiveConfig(VlessProfile profile)
     {
         _appSettings.ActiveConfigDeviceId = profile.ClientDeviceId;
+        _localActiveConfigDeviceId = profile.ClientDeviceId;
         _appSettings.ActiveConfigDeviceName = profile.ClientDeviceId > 0
             ? (string.IsNullOrWhiteSpace(_appSettings.ClientApiSelectedDeviceName)
                 ? CustomerProfileTitle(profile)
