@@ -17,7 +17,8 @@ internal sealed class FakeAccessHandler(Func<string, JsonNode?, (HttpStatusCode 
         var path = request.RequestUri!.AbsolutePath;
         Requests.Add((path, body));
         var (status, json) = answer(path, body);
-        return new HttpResponseMessage(status) { Content = new StringContent(json) };
+        // The remote-session calls refuse a response that may be cached.
+        return new HttpResponseMessage(status) { Content = new StringContent(json), Headers = { CacheControl = new() { NoStore = true } } };
     }
 
     public static string DeviceJson(string trust = "trusted", long revision = 0) =>

@@ -128,7 +128,7 @@ public sealed class WindowsRemoteRdpConnectionOwner
         return session;
     }
 
-    static void RequireLive(WindowsRemoteSessionSnapshot session)
+    internal static void RequireLive(WindowsRemoteSessionSnapshot session)
     {
         if (session.IsTerminal)
             throw new WindowsAccessApiException(null, session.State switch {
