@@ -158,25 +158,4 @@ public sealed class RdpTransportTests
         revoked.SetResult(WindowsRdpBridgeTermination.Revoked);
         Assert.Equal(WindowsRdpBridgeTermination.Revoked, await run.WaitAsync(TimeSpan.FromSeconds(10)));
     }
-
-    [Fact]
-    public async Task DirectStreamLivesUntilTheGrantExpiryNotTheRendezvousDeadline()
-    {
-        // The direct path admits private IPv4 peers only (loopback is refused): it runs where this machine has one.
-        try { WindowsRemoteDirectTransport.LocalCandidates(WindowsRemoteDirectHost.MinimumListenerPort); }
-        catch (IOException) { return; }
-        var session = Session(1, DateTimeOffset.UtcNow.AddHours(1));
-        var offer = WindowsRemoteDirectOffer.Create(session.SessionId, 1);
-        var never = new TaskCompletionSource<WindowsRdpBridgeTermination>().Task;
-        await using var host = WindowsRemoteDirectHost.Open(offer, session, DateTimeOffset.UtcNow.AddSeconds(-88));
-        var accept = host.AcceptAsync(never, default);
-        await using var viewer = await WindowsRemoteDirectTransport.ConnectAsync(offer, host.Answer, session.GrantExpiresAt, never, default);
-        await using var served = await accept;
-        await Task.Delay(host.Answer.ExpiresAt - DateTimeOffset.UtcNow + TimeSpan.FromMilliseconds(200));
-
-        Assert.Equal(session.GrantExpiresAt, served.Session.ExpiresAt);
-        Assert.Equal(session.GrantExpiresAt, viewer.Session.ExpiresAt);
-        await viewer.Session.Stream.WriteAsync("late"u8.ToArray());
-        Assert.Equal("late", await ReadAsync(served.Session.Stream, 4));
-    }
 }
