@@ -3,6 +3,39 @@ namespace drariZa;
 public partial class MainWindow
 {
     private const string CabinetHomeUrl = "https://cabinet.example/cabinet/home";
+    private WindowsAccessRuntimeClient? _windowsAccessRuntime;
+    private WindowsRemoteHostLoop? _windowsRemoteHostLoop;
+
+    // The Windows Access heartbeat and the incoming remote-session loop live as long as the window.
+    private void StartWindowsAccessLoops()
+    {
+        try
+        {
+            _windowsAccessRuntime = WindowsAccessRuntimeClient.CreateForCurrentUser();
+            _windowsAccessRuntime.Start();
+        }
+        catch (Exception ex)
+        {
+            OnLog("[windows-access] runtime_start_failed reason=" + WindowsVpnLaunchPolicy.SafeReason(ex.Message));
+        }
+
+        var presentation = new WindowsRemoteHostPresentation(Dispatcher, () => this);
+        WindowsRemoteWebRtcConnectionOwner.Presentation = presentation;
+        _windowsRemoteHostLoop = WindowsRemoteHostLoop.CreateForCurrentUser(presentation, presentation);
+        _windowsRemoteHostLoop.Start();
+    }
+
+    private async Task StopWindowsAccessLoopsAsync()
+    {
+        var stops = new[] { _windowsRemoteHostLoop?.StopAsync(), _windowsAccessRuntime?.StopAsync() }.OfType<Task>();
+        try
+        {
+            await Task.WhenAll(stops).WaitAsync(TimeSpan.FromMilliseconds(2000));
+        }
+        catch
+        {
+        }
+    }
 
     private void RefreshLocalAccountView()
     {

@@ -144,6 +144,7 @@ namespace drariZa
                 }
             }));
             StartServerRefreshTimer();
+            StartWindowsAccessLoops();
         }
 
         private void StartServerRefreshTimer()

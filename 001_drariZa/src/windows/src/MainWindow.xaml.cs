@@ -195,6 +195,7 @@ public partial class MainWindow : Window
         _exitStarted = true;
         _forceExit = true;
         HideTrayIconForShutdown();
+        await StopWindowsAccessLoopsAsync();
 
         if (SafeRunMode.NoVpnActions)
         {
