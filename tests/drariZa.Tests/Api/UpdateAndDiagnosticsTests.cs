@@ -8,6 +8,7 @@ public class UpdateAndDiagnosticsTests
     [Theory]
     [InlineData(200, """{"ok":true,"latest_version":"v99.0.1","changes":["fix"]}""", true, false)]
     [InlineData(200, """{"ok":true,"latest_version":"CURRENT"}""", false, false)]
+    [InlineData(200, """{"ok":true,"latest_version":"CURRENT.0"}""", false, false)]
     [InlineData(503, """{"ok":false,"message":"Сервер обновлений недоступен"}""", false, true)]
     public async Task UpdateCheckComparesVersionsAndNeverThrows(int status, string body, bool available, bool error)
     {

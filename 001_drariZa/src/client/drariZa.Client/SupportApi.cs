@@ -17,7 +17,7 @@ public sealed class SupportApi
         => ClientApi.PostAsync<ClientApiResult>("/api/support/messages", token, new { body }, "Не удалось отправить сообщение.");
 
     public Task<SupportAttachmentResponse> UploadDiagnosticsAsync(string token, string zipPath)
-        => SupportAttachmentApi.UploadAsync(token, zipPath, "diagnostics");
+        => SupportAttachmentApi.UploadAsync(token, zipPath);
 }
 
 public sealed class ServerCatalogApi

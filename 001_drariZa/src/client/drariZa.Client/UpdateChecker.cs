@@ -45,6 +45,7 @@ public static class UpdateChecker
     private static Version? ParseVersion(string? text)
     {
         var clean = (text ?? "").Trim().TrimStart('v', 'V').Split('-', '+')[0];
-        return Version.TryParse(clean, out var version) ? version : null;
+        // Missing parts count as 0, so "1.2.0.0" and "1.2" equal the current "1.2.0".
+        return Version.TryParse(clean, out var v) ? new Version(v.Major, v.Minor, Math.Max(v.Build, 0), Math.Max(v.Revision, 0)) : null;
     }
 }
