@@ -28,6 +28,9 @@ public sealed class PaymentWindow : Window
         var close = Cancel(this);
         close.Content = "Закрыть";
         Build(this, "Пополнение баланса", "оплата drariZa", 760, Stack(web, status), close);
+        // WebView2 is an HwndHost, which a transparent (layered) window does not draw: the page would stay blank.
+        AllowsTransparency = false;
+        Background = Rgb(7, 16, 26);
 
         var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(4) };
         var polling = false;
