@@ -122,7 +122,8 @@ public sealed class RdpConnectTests
         return fake;
     }
 
-    static async Task<WindowsAccessRdpConnectResult> ConnectAsync(FakeAccessApi fake, string fault, List<WindowsAccessRdpConnectionStage> stages)
+    static async Task<WindowsAccessRdpConnectResult> ConnectAsync(FakeAccessApi fake, string fault, List<WindowsAccessRdpConnectionStage> stages,
+        CancellationToken cancellationToken = default)
     {
         var identity = NewIdentity();
         var api = new WindowsAccessApi(new HttpClient(fake));
@@ -135,7 +136,7 @@ public sealed class RdpConnectTests
             TimeSpan.FromMilliseconds(10));
         var owner = ConnectOwner(fake, "token", identity, viewer.ConnectAsync);
         var target = (await owner.LoadAsync()).Devices.Single();
-        return await owner.ConnectAsync(target, new SyncProgress(stages.Add));
+        return await owner.ConnectAsync(target, new SyncProgress(stages.Add), cancellationToken);
     }
 
     sealed class SyncProgress(Action<WindowsAccessRdpConnectionStage> report) : IProgress<WindowsAccessRdpConnectionStage>
@@ -148,9 +149,12 @@ public sealed class RdpConnectTests
     {
         var fake = ViewerApi("");
         var stages = new List<WindowsAccessRdpConnectionStage>();
+        // The user closes the window as the answer is admitted, so the answer's private candidate is never dialled.
+        using var closed = new CancellationTokenSource();
+        var admitRoute = fake.Routes["/v1/access/remote/sessions/transport/admit"];
+        fake.Routes["/v1/access/remote/sessions/transport/admit"] = body => { closed.Cancel(); return admitRoute(body); };
 
-        // No private route reaches the answer's candidate here, so the direct connect fails after admission.
-        Assert.Equal(WindowsAccessRdpConnectResult.Failed, await ConnectAsync(fake, "", stages));
+        Assert.Equal(WindowsAccessRdpConnectResult.Cancelled, await ConnectAsync(fake, "", stages, closed.Token));
 
         var remote = fake.Calls.Where(call => call.Path.StartsWith("/v1/access/remote/", StringComparison.Ordinal))
             .Select(call => call.Path[27..]).Distinct().ToArray();

@@ -1,5 +1,8 @@
 using System.Net;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using drariZa;
 using drariZa.Tests.Access;
 using Xunit;
@@ -25,6 +28,20 @@ public sealed class RemoteSessionTests
 
     private static string Intent(FakeAccessHandler handler, string operation) =>
         (string)handler.Requests.Single(request => request.Path.EndsWith("/" + operation)).Body!["action"]!["intent"]!;
+
+    // The service checks each remote-session call: this PC's key over the action's fields in this order.
+    private static bool SignedByThisPc(JsonNode body)
+    {
+        var action = body["action"]!;
+        var payload = (string?)body["payload"];
+        var canonical = string.Join("\n", "cybedex-remote-device-action-v1", (string?)action["operation"], (string?)action["actor_access_device_id"],
+            (string?)action["actor_access_installation_id"], (string?)action["peer_access_device_id"], (string?)action["session_id"],
+            (long)action["key_epoch"]!, (long)action["sequence"]!, (long)action["transport_generation"]!, (long)action["observed_at"]!,
+            (string?)action["request_id"], (string?)action["intent"],
+            payload is null ? "" : WindowsAccessEncoding.EncodeBase64Url(SHA256.HashData(WindowsAccessEncoding.DecodeBase64Url(payload))),
+            (ulong)action["cursor"]!);
+        return WindowsAccessIdentityTests.Verifies(Identity, Encoding.UTF8.GetBytes(canonical), WindowsAccessEncoding.DecodeBase64Url((string)action["signature"]!));
+    }
 
     private sealed class FakePresentation(bool accept) : IWindowsRemoteHostPresentation, IWindowsRemoteWebRtcPresentation
     {
@@ -66,6 +83,7 @@ public sealed class RemoteSessionTests
         Assert.Equal("Home PC", presentation.AskedFor);
         Assert.Equal(intent, Intent(handler, "decision"));
         Assert.Equal(accept, handler.Requests.Any(request => request.Path == "/v1/access/remote/sessions/signals/read"));
+        Assert.All(handler.Requests.Where(request => request.Path.StartsWith("/v1/access/remote/")), request => Assert.True(SignedByThisPc(request.Body!)));
     }
 
     [Fact]
