@@ -83,6 +83,18 @@ public sealed class ServiceClientTests : IAsyncDisposable
     }
 
     [Fact]
+    public async Task RepairVpnReadsTheServiceDetail()
+    {
+        // Shaped like HandleRequest's repair-vpn answer: its outcome travels in "detail".
+        Serve((_, _) => JsonSerializer.Serialize(new { ok = true, bypassMode = false, active_config_device_id = 0, health = "core_state=stopped", detail = "vpn repair cleanup completed" }));
+
+        var response = await Client().RepairVpnAsync();
+
+        Assert.Equal("repair-vpn", _requests.Single().GetProperty("command").GetString());
+        Assert.Equal("vpn repair cleanup completed", response?.Message);
+    }
+
+    [Fact]
     public async Task NoServiceGivesNull()
         => Assert.Null(await Client().StatusAsync(300));
 

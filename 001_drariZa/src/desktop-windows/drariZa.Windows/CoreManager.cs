@@ -93,7 +93,7 @@ public sealed class CoreManager
         }
     }
 
-    /// <summary>Removes what a crashed service or a reboot left: stray xray/tun2proxy and the adapter's route and DNS.</summary>
+    /// <summary>Removes what a crashed service or a reboot left: stray xray/tun2proxy, the service's CONNECT-IP client, and the adapters' route and DNS.</summary>
     public void CleanupAfterCrashOrReboot()
     {
         lock (_sync)
@@ -315,7 +315,7 @@ public sealed class CoreManager
 
     private void KillStrayResourceProcesses()
     {
-        foreach (var name in new[] { "xray", Path.GetFileNameWithoutExtension(Tun2ProxyFileName) })
+        foreach (var name in new[] { "xray", Path.GetFileNameWithoutExtension(Tun2ProxyFileName), "connect-ip-masque-wintun" })
         {
             foreach (var process in Process.GetProcessesByName(name))
             {
