@@ -16,10 +16,8 @@ public sealed class WindowsRemoteHostLoop
     private readonly IWindowsRemoteWebRtcPresentation webRtc;
     private readonly TimeSpan pollInterval;
     private readonly TimeSpan retryInterval;
-    private readonly object gate = new();
+    private readonly BackgroundLoop background = new();
     private WindowsRemoteGateway? gateway;
-    private CancellationTokenSource? stop;
-    private Task? loop;
 
     public WindowsRemoteHostLoop(
         Func<CancellationToken, Task<WindowsRemoteGateway>> openGateway,
@@ -40,28 +38,9 @@ public sealed class WindowsRemoteHostLoop
         IWindowsRemoteWebRtcPresentation webRtc) =>
         new(WindowsRemoteGateway.OpenForCurrentUserAsync, presentation, webRtc);
 
-    public void Start()
-    {
-        lock (gate)
-        {
-            if (loop is not null) return;
-            stop = new CancellationTokenSource();
-            var token = stop.Token;
-            loop = Task.Run(() => RunAsync(token));
-        }
-    }
+    public void Start() => background.Start(RunAsync);
 
-    public async Task StopAsync()
-    {
-        Task? running;
-        lock (gate)
-        {
-            stop?.Cancel();
-            running = loop;
-            loop = null;
-        }
-        if (running is not null) await running;
-    }
+    public Task StopAsync() => background.StopAsync();
 
     private async Task RunAsync(CancellationToken cancellationToken)
     {

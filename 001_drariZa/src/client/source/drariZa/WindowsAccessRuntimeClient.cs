@@ -229,9 +229,7 @@ public sealed class WindowsAccessRuntimeClient
     private readonly WindowsAccessActionCoordinator actionCoordinator;
     private readonly IReadOnlyList<IWindowsAccessCapabilitySource> sources;
     private readonly WindowsAccessRuntimeSchedule schedule;
-    private readonly object gate = new();
-    private CancellationTokenSource? stop;
-    private Task? loop;
+    private readonly BackgroundLoop background = new();
 
     public WindowsAccessRuntimeClient(
         Func<string> bearerTokenProvider,
@@ -256,28 +254,9 @@ public sealed class WindowsAccessRuntimeClient
             WindowsAccessActionCoordinator.Shared,
             new IWindowsAccessCapabilitySource[] { new WindowsRdpClientCapabilitySource(), new WindowsRdpAccessCapabilitySource() });
 
-    public void Start()
-    {
-        lock (gate)
-        {
-            if (loop is not null) return;
-            stop = new CancellationTokenSource();
-            var token = stop.Token;
-            loop = Task.Run(() => RunAsync(token));
-        }
-    }
+    public void Start() => background.Start(RunAsync);
 
-    public async Task StopAsync()
-    {
-        Task? running;
-        lock (gate)
-        {
-            stop?.Cancel();
-            running = loop;
-            loop = null;
-        }
-        if (running is not null) await running;
-    }
+    public Task StopAsync() => background.StopAsync();
 
     private async Task RunAsync(CancellationToken cancellationToken)
     {
