@@ -499,7 +499,7 @@ public partial class MainWindow : Window
 
         try
         {
-            ServiceStatusBlock.Text = _manager.IsRunning
+            ServiceStatusBlock.Text = IsVpnRunningNow()
                 ? "VPN подключён. Можно проверить доступ или открыть логи."
                 : "VPN не подключён. Можно загрузить устройство, подключиться и затем проверить доступ.";
         }

@@ -278,24 +278,13 @@ public sealed class DrariZaWindowsService : ServiceBase
 
     private async Task ObserveConnectIpRuntimeAsync()
     {
-        var proof = _connectIpRunner.GetRuntimeProof();
-        var runnerAlive = _connectIpRunner.IsRunning;
-        if (_connectIpProtectedRxStaleWindow.Observe(
-                proof,
-                runnerAlive,
-                DateTimeOffset.UtcNow))
-        {
-            proof = ConnectIpRuntimeRecoveryPolicy.WithFailure(
-                proof,
-                "connect_ip_protected_rx_stale");
-        }
         bool armed;
         int attempts;
         lock (_lock)
         {
             armed = _connectIpRecoveryArmed;
             attempts = _connectIpRecoveryAttempts;
-            if (proof.Ready && armed)
+            if (_connectIpRunner.IsReady && armed)
             {
                 _connectIpHealthySince ??= DateTimeOffset.UtcNow;
                 if (_connectIpRecoveryAttempts > 0 &&
@@ -312,6 +301,17 @@ public sealed class DrariZaWindowsService : ServiceBase
             }
         }
 
+        var proof = _connectIpRunner.GetRuntimeProof();
+        var runnerAlive = _connectIpRunner.IsRunning;
+        if (_connectIpProtectedRxStaleWindow.Observe(
+                proof,
+                runnerAlive,
+                DateTimeOffset.UtcNow))
+        {
+            proof = ConnectIpRuntimeRecoveryPolicy.WithFailure(
+                proof,
+                "connect_ip_protected_rx_stale");
+        }
         var startPending = IsConnectIpStarting();
         if (!ConnectIpRuntimeRecoveryPolicy.ShouldRecover(proof, runnerAlive, startPending, armed, attempts))
         {

@@ -28,8 +28,9 @@ public partial class MainWindow : Window
 
             await Task.Run(() =>
             {
-                xrayJson = XrayConfigFactory.Build(profile);
                 var serverIp = ResolveAddressForRoute(string.IsNullOrWhiteSpace(profile.RouteAddress) ? profile.Address : profile.RouteAddress);
+                profile.RouteAddress = serverIp;
+                xrayJson = XrayConfigFactory.Build(profile);
                 if (!_serviceClient.EnsureServiceReadyAsync(8000).GetAwaiter().GetResult())
                 {
                     _serviceModeAvailable = false;

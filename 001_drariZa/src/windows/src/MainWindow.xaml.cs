@@ -194,6 +194,8 @@ public partial class MainWindow : Window
 
         _exitStarted = true;
         _forceExit = true;
+        _desiredVpnRecoveryTimer?.Stop();
+        _serverRefreshTimer?.Stop();
         HideTrayIconForShutdown();
         await StopWindowsAccessLoopsAsync();
 
