@@ -34,7 +34,6 @@ public static class LoopbackApi
         Listener.Start();
         Environment.SetEnvironmentVariable("DRARIZA_API_BASE_URL", BaseUrl);
         Environment.SetEnvironmentVariable("DRARIZA_GO_API_BASE_URL", BaseUrl);
-        Environment.SetEnvironmentVariable("DRARIZA_ACCESS_API_BASE_URL", BaseUrl);
         _ = Task.Run(ServeAsync);
     }
 

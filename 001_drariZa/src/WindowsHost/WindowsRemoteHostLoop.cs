@@ -14,23 +14,19 @@ public sealed class WindowsRemoteHostLoop
     private readonly Func<CancellationToken, Task<WindowsRemoteGateway>> openGateway;
     private readonly IWindowsRemoteHostPresentation presentation;
     private readonly IWindowsRemoteWebRtcPresentation webRtc;
-    private readonly TimeSpan pollInterval;
-    private readonly TimeSpan retryInterval;
+    private readonly TimeSpan pollInterval = TimeSpan.FromSeconds(3);
+    private readonly TimeSpan retryInterval = TimeSpan.FromMinutes(1);
     private readonly BackgroundLoop background = new();
     private WindowsRemoteGateway? gateway;
 
     public WindowsRemoteHostLoop(
         Func<CancellationToken, Task<WindowsRemoteGateway>> openGateway,
         IWindowsRemoteHostPresentation presentation,
-        IWindowsRemoteWebRtcPresentation webRtc,
-        TimeSpan? pollInterval = null,
-        TimeSpan? retryInterval = null)
+        IWindowsRemoteWebRtcPresentation webRtc)
     {
         this.openGateway = openGateway ?? throw new ArgumentNullException(nameof(openGateway));
         this.presentation = presentation ?? throw new ArgumentNullException(nameof(presentation));
         this.webRtc = webRtc ?? throw new ArgumentNullException(nameof(webRtc));
-        this.pollInterval = pollInterval ?? TimeSpan.FromSeconds(3);
-        this.retryInterval = retryInterval ?? TimeSpan.FromMinutes(1);
     }
 
     public static WindowsRemoteHostLoop CreateForCurrentUser(

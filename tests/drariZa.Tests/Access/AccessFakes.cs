@@ -15,7 +15,7 @@ internal sealed class FakeAccessHandler(Func<string, JsonNode?, (HttpStatusCode 
     {
         var body = request.Content is null ? null : JsonNode.Parse(await request.Content.ReadAsStringAsync(cancellationToken));
         var path = request.RequestUri!.AbsolutePath;
-        Requests.Add((path, body));
+        lock (Requests) Requests.Add((path, body));
         var (status, json) = answer(path, body);
         // The remote-session calls refuse a response that may be cached.
         return new HttpResponseMessage(status) { Content = new StringContent(json), Headers = { CacheControl = new() { NoStore = true } } };

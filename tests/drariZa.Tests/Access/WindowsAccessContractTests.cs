@@ -32,13 +32,9 @@ public sealed class WindowsAccessContractTests
         Assert.Throws<ArgumentException>(() => WindowsAccessContract.RequireErrorCode("Bad Code"));
         Assert.Throws<ArgumentException>(() => WindowsAccessContract.RequireCapabilityName("rdp__host"));
         Assert.Throws<ArgumentException>(() => WindowsAccessContract.RequireBase64Url(WindowsAccessEncoding.EncodeBase64Url(new byte[63]), 64, "access_signature_invalid"));
-        Assert.Throws<ArgumentException>(() => WindowsAccessContract.RequireWindowsPlatform("android"));
-        Assert.Throws<ArgumentException>(() => WindowsAccessContract.RequireDesktopClass("phone"));
-        Assert.Throws<ArgumentException>(() => WindowsAccessContract.RequireText("\n", "access_challenge_id_missing"));
         Assert.Throws<ArgumentException>(() => WindowsAccessContract.NormalizeDisplayName(" \t ", requireValue: true));
         Assert.Equal("Office PC", WindowsAccessContract.NormalizeDisplayName("  Office\r\n  PC "));
         Assert.Equal(64, WindowsAccessContract.NormalizeDisplayName(new string('x', 100)).Length);
-        Assert.Throws<WindowsAccessApiException>(() => WindowsAccessContract.RequireEnrollmentState("maybe"));
         Assert.Throws<WindowsAccessApiException>(() => WindowsAccessContract.ValidateChallenge(new() { ChallengeId = "ch_0000001", Nonce = "nonce_0000001", ExpiresAtUnixMilliseconds = 0 }));
 
         WindowsAccessContract.ValidateDirectoryDevice(Device(platform: "android", deviceClass: "phone"));

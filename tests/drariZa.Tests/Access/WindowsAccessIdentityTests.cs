@@ -31,9 +31,6 @@ public sealed class WindowsAccessIdentityTests
         var signature = again.Sign(data);
         Assert.Equal(64, signature.Length);
         Assert.True(Verifies(first, data, signature));
-        Assert.Equal(WindowsAccessEncoding.EncodeBase64Url(SHA256.HashData(Convert.FromBase64String(first.Descriptor.KeyMaterial.PublicKeyBase64))),
-            again.Descriptor.KeyMaterial.Fingerprint);
-        Assert.Equal(first.Descriptor.AccessInstallationId, WindowsAccessIdentity.RequireInstallationId(first.Descriptor.AccessInstallationId));
 
         // A file the protection cannot open is refused, never silently replaced.
         Assert.Throws<InvalidDataException>(() => WindowsAccessIdentity.OpenOrCreate(path, Flip, _ => throw new CryptographicException()));

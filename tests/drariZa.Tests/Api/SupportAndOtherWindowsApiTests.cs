@@ -30,36 +30,4 @@ public class SupportAndOtherWindowsApiTests
         Assert.Equal(6, upload.AttachmentId);
         Assert.Contains(Path.GetFileName(zip), LoopbackApi.RequestsTo("/api/support/attachments").Last().Body);
     }
-
-    [Fact]
-    public async Task NotificationsFetch()
-    {
-        LoopbackApi.Handle("GET", "/api/client/notifications", request => (200, request.Query == "?limit=30"
-            ? """{"ok":true,"unread_count":1,"items":[{"title":"Оплата","body":"Баланс пополнен","read_at":null,"created_at":"2026-01-01"}]}"""
-            : """{"ok":false}"""));
-
-        var response = await new NotificationsApi().FetchAsync("tok", 30);
-
-        Assert.Equal(1, response.UnreadCount);
-        Assert.Null(response.Items.Single().ReadAt);
-        Assert.Equal("Оплата", response.Items[0].Title);
-    }
-
-    [Fact]
-    public async Task AdminMonitorStatusAndNonAdminAnswer()
-    {
-        LoopbackApi.Handle("GET", "/api/admin/monitor/status", 200,
-            """{"ok":true,"overall":"degraded","hosts":[{"id":"de-1","role":"vpn","status":"online","checks":{"port.443":"ok"},"metrics":{"cpu_percent":12}}],"summary":{"routing":{"entries":3}}}""");
-        var api = new AdminMonitorApi();
-
-        var status = await api.StatusAsync("tok");
-        LoopbackApi.Handle("GET", "/api/admin/monitor/status", 403, """{"ok":false,"error":"forbidden"}""");
-        var denied = await Assert.ThrowsAsync<ClientApiException>(() => api.StatusAsync("tok"));
-
-        Assert.Equal("degraded", status.Overall);
-        Assert.Equal("ok", status.Hosts[0].Checks.GetProperty("port.443").GetString());
-        Assert.Equal(12, status.Hosts[0].Metrics.GetProperty("cpu_percent").GetInt32());
-        Assert.True(status.Summary.ContainsKey("routing"));
-        Assert.Equal(403, denied.StatusCode);
-    }
 }

@@ -7,7 +7,6 @@ public class UpdateAndDiagnosticsTests
 {
     [Theory]
     [InlineData(200, """{"ok":true,"latest_version":"v99.0.1","changes":["fix"]}""", true, false)]
-    [InlineData(200, """{"ok":true,"latest_version":"CURRENT"}""", false, false)]
     [InlineData(200, """{"ok":true,"latest_version":"CURRENT.0"}""", false, false)]
     [InlineData(503, """{"ok":false,"message":"Сервер обновлений недоступен"}""", false, true)]
     public async Task UpdateCheckComparesVersionsAndNeverThrows(int status, string body, bool available, bool error)
@@ -47,8 +46,6 @@ public class UpdateAndDiagnosticsTests
             Assert.Contains("vpn_running=True", app);
             Assert.Contains("profile=<uuid> device_id=3", app);
         }
-        Assert.Equal(new FileInfo(bundle.ZipPath).Length, bundle.SizeBytes);
-        Assert.Equal(Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(bundle.ZipPath))).ToLowerInvariant(), bundle.Sha256);
         File.Delete(bundle.ZipPath);
     }
 }

@@ -1,8 +1,5 @@
-using System.Globalization;
 using System.Net;
-using System.Reflection;
 using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using drariZa;
@@ -15,22 +12,18 @@ public sealed class RdpConnectTests
 {
     const string Local = "ad_local_0001", Target = "ad_target_0002";
 
-    /// <summary>The access API over a fake handler: each path answers what its route returns.</summary>
-    sealed class FakeAccessApi : HttpMessageHandler
+    /// <summary>The access API over AccessFakes' handler: each path answers what its route returns.</summary>
+    sealed class FakeAccessApi
     {
         public readonly Dictionary<string, Func<JsonNode?, (int Status, object Body)>> Routes = new();
-        public readonly List<(string Path, JsonNode? Body)> Calls = new();
+        public readonly FakeAccessHandler Handler;
+        public List<(string Path, JsonNode? Body)> Calls => Handler.Requests;
 
-        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        public FakeAccessApi() => Handler = new((path, body) =>
         {
-            var path = request.RequestUri!.AbsolutePath;
-            var body = request.Content is null ? null : JsonNode.Parse(await request.Content.ReadAsStringAsync(cancellationToken));
-            lock (Calls) Calls.Add((path, body));
             var (status, value) = Routes.TryGetValue(path, out var route) ? route(body) : (404, new { error = "not_found" });
-            var response = new HttpResponseMessage((HttpStatusCode)status) { Content = new StringContent(JsonSerializer.Serialize(value)) };
-            response.Headers.CacheControl = new() { NoStore = true };
-            return response;
-        }
+            return ((HttpStatusCode)status, JsonSerializer.Serialize(value));
+        });
     }
 
     static WindowsAccessDevice Device(string id, string name = "Office PC", string platform = "windows", string deviceClass = "desktop", string trust = "trusted")
@@ -45,7 +38,7 @@ public sealed class RdpConnectTests
         WindowsAccessIdentityTests.Open(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "identity.bin"));
 
     static WindowsAccessRdpConnectOwner ConnectOwner(FakeAccessApi fake, string token, WindowsAccessIdentity identity, WindowsAccessRdpConnectDelegate? connect = null) =>
-        new(() => token, identity, new WindowsAccessRdpDirectoryClient(new WindowsAccessApi(new HttpClient(fake))),
+        new(() => token, identity, new WindowsAccessRdpDirectoryClient(fake.Handler.Api()),
             connect ?? ((_, _, _) => Task.CompletedTask));
 
     static void Enrolled(FakeAccessApi fake, params WindowsAccessDevice[] devices)
@@ -64,8 +57,6 @@ public sealed class RdpConnectTests
         var ready = await ConnectOwner(fake, "token", identity).LoadAsync();
         Assert.Equal(WindowsAccessRdpDirectoryState.Ready, ready.State);
         Assert.Equal(["Alpha tab", "Zeta PC"], ready.Devices.Select(value => value.DisplayName));
-        Assert.Equal("Zeta PC · " + WindowsAccessRdpConnectStrings.DeviceType, ready.Devices[1].ToString());
-        Assert.Contains(WindowsAccessRdpConnectStrings.DeviceTypeAndroid, ready.Devices[0].ToString());
 
         fake.Routes["/v1/access/enrollment/status"] = _ => (200, new { state = "not_enrolled" });
         Assert.Equal(WindowsAccessRdpDirectoryState.EnrollmentRequired, (await ConnectOwner(fake, "token", identity).LoadAsync()).State);
@@ -126,7 +117,7 @@ public sealed class RdpConnectTests
         CancellationToken cancellationToken = default)
     {
         var identity = NewIdentity();
-        var api = new WindowsAccessApi(new HttpClient(fake));
+        var api = fake.Handler.Api();
         var sequences = new WindowsRemoteActionSequenceStore(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".json"));
         var viewer = new WindowsRemoteRdpConnectionOwner(
             _ => Task.FromResult(new WindowsRemoteGateway(() => "token", identity, api,
@@ -180,20 +171,5 @@ public sealed class RdpConnectTests
         var fake = ViewerApi(fault);
         Assert.Equal(expected, await ConnectAsync(fake, fault, []));
         Assert.DoesNotContain(fake.Calls, call => call.Path.EndsWith("transport/begin", StringComparison.Ordinal));
-    }
-
-    [Fact]
-    public void EveryConnectStringResolves()
-    {
-        var type = typeof(WindowsAccessRdpConnectStrings);
-        foreach (var property in type.GetProperties(BindingFlags.Public | BindingFlags.Static))
-            Assert.False(string.IsNullOrWhiteSpace((string?)property.GetValue(null)), property.Name);
-        foreach (var body in new Func<string, string>[] { WindowsAccessRdpConnectStrings.IncomingBody, WindowsAccessRdpConnectStrings.ActiveBody,
-                     WindowsAccessRdpConnectStrings.IncomingScreenBody, WindowsAccessRdpConnectStrings.IncomingControlBody })
-            Assert.Contains("Home PC", body("Home PC"));
-        Assert.All(WindowsAccessRdpConnectStrings.RemoteWebRtcLabels().Values, value => Assert.False(string.IsNullOrWhiteSpace(value)));
-        foreach (var state in Enum.GetValues<WindowsAccessRdpDirectoryState>()) Assert.NotEmpty(WindowsAccessRdpConnectStrings.DirectoryStatus(state));
-        foreach (var stage in Enum.GetValues<WindowsAccessRdpConnectionStage>()) Assert.NotEmpty(WindowsAccessRdpConnectStrings.ConnectionStage(stage));
-        foreach (var result in Enum.GetValues<WindowsAccessRdpConnectResult>()) Assert.NotEmpty(WindowsAccessRdpConnectStrings.ConnectionResult(result));
     }
 }

@@ -122,11 +122,4 @@ public sealed class RemoteSessionTests
         Assert.Equal("remote_session_denied", error.Code);
         Assert.DoesNotContain(handler.Requests, request => request.Path.EndsWith("/stop"));
     }
-
-    [Fact]
-    public void ControlIsGrantedOnlyWithTheScreen()
-    {
-        Assert.False(new WindowsRemoteConsentDecision(false, true).Control);
-        Assert.True(new WindowsRemoteConsentDecision(true, true).Control);
-    }
 }

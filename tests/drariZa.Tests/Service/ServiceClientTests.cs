@@ -1,8 +1,11 @@
+extern alias service;
+
 using System.Collections.Concurrent;
 using System.IO.Pipes;
 using System.Text;
 using System.Text.Json;
 using Xunit;
+using ServicePolicy = service::drariZa.WindowsVpnLaunchPolicy;
 
 namespace drariZa.Tests.Service;
 
@@ -92,6 +95,34 @@ public sealed class ServiceClientTests : IAsyncDisposable
 
         Assert.Equal("repair-vpn", _requests.Single().GetProperty("command").GetString());
         Assert.Equal("vpn repair cleanup completed", response?.Message);
+    }
+
+    [Fact]
+    public async Task ParsedLinkReachesTheServiceConnectWithEveryField()
+    {
+        var profile = new VlessLinkParser().Parse(Xray.VlessXrayConfigTests.RealityLink)!;
+        profile.ClientDeviceId = 77;
+        var config = XrayConfigFactory.Build(profile);
+        // Shaped like HandleRequest's answer to an authorized "connect".
+        Serve((_, _) => JsonSerializer.Serialize(new
+        {
+            ok = true, bypassMode = true, state = "connected", active_config_device_id = 77, selectedTun = "drariZa-TUN",
+            error_code = "", error = "", health = "state=connected", error_reason = "connected",
+        }));
+
+        var response = await Client().ConnectAsync(config, "198.51.100.20", profile.ClientDeviceId, WindowsVpnLaunchPolicy.LegacyRouteMode, true, 5000);
+
+        var request = _requests.Single();
+        Assert.Equal("connect", request.GetProperty("command").GetString());
+        Assert.Equal(config, request.GetProperty("xrayConfig").GetString());
+        Assert.Equal("198.51.100.20", request.GetProperty("serverIp").GetString());
+        Assert.Equal(77, request.GetProperty("deviceId").GetInt32());
+        Assert.True(ServicePolicy.IsLegacyConnectAuthorized(request.GetProperty("legacyLaunchAllowed").GetBoolean(), request.GetProperty("routeMode").GetString() ?? ""));
+        Assert.NotNull(response);
+        Assert.True(response.Ok);
+        Assert.True(response.IsRunning);
+        Assert.Equal(77, response.ActiveConfigDeviceId);
+        Assert.Equal("drariZa-TUN", response.SelectedTunName);
     }
 
     [Fact]

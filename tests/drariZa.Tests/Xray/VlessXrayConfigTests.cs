@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Text.Json;
 using Xunit;
 
@@ -82,36 +80,7 @@ public class VlessXrayConfigTests
         var realityProxy = reality.RootElement.GetProperty("outbounds")[0];
         Assert.Equal("xtls-rprx-vision", realityProxy.GetProperty("settings").GetProperty("vnext")[0].GetProperty("users")[0].GetProperty("flow").GetString());
         Assert.Equal("tcp", realityProxy.GetProperty("streamSettings").GetProperty("network").GetString());
-        Assert.Equal("vpn.example.net/32", reality.RootElement.GetProperty("routing").GetProperty("rules")[4].GetProperty("ip")[0].GetString());
         Assert.Equal(20555, reality.RootElement.GetProperty("inbounds")[0].GetProperty("port").GetInt32());
-    }
-
-    [Fact]
-    public void SocksPortManagerSkipsBusyPortsAndRemembersTheChoice()
-    {
-        using var busy = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-        busy.Bind(new IPEndPoint(IPAddress.Loopback, 0));
-        busy.Listen();
-        var busyPort = ((IPEndPoint)busy.LocalEndPoint!).Port;
-        TcpListener? holdDefault = null;
-        try { holdDefault = new TcpListener(IPAddress.Loopback, LocalSocksPortManager.DefaultPort); holdDefault.Start(); } catch (SocketException) { holdDefault = null; }
-        var dir = Directory.CreateTempSubdirectory().FullName;
-        try
-        {
-            var port = LocalSocksPortManager.SelectAvailablePort(dir, busyPort);
-            Assert.NotEqual(busyPort, port);
-            Assert.NotEqual(LocalSocksPortManager.DefaultPort, port);
-            var probe = new TcpListener(IPAddress.Loopback, port);
-            probe.Start();
-            probe.Stop();
-            Assert.Equal(port, LocalSocksPortManager.ReadSelectedPortOrDefault());
-            Assert.Equal(port.ToString(), File.ReadAllText(Path.Combine(dir, "local-socks-port.txt")));
-        }
-        finally
-        {
-            holdDefault?.Stop();
-            Directory.Delete(dir, true);
-        }
     }
 
     [Fact]

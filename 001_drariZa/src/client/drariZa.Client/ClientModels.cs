@@ -48,7 +48,7 @@ public sealed class ClientProfile
 }
 
 // Carried by ClientTariffsResponse, ClientBootstrapResponse, PaymentRecentResponse and
-// AdminMonitorStatusResponse/AdminMonitorActionsResponse; the app reads none of their fields yet.
+// AdminMonitorStatusResponse/AdminMonitorActionsResponse; the app reads none of their fields.
 public sealed class ClientPlan { }
 public sealed class ClientTariffProduct { }
 public sealed class ClientNotificationsSummary { }
@@ -209,7 +209,7 @@ public sealed class LocalPlan
     public string Title { get; init; } = "";
     public decimal PriceRub { get; init; }
 
-    // The device plan codes /api/client/device/extend takes (scratch/06's +1 день / +7 дней / +1 месяц).
+    // The device plan codes /api/client/device/extend takes: +1 день, +7 дней, +1 месяц.
     public static List<LocalPlan> DefaultPlans() =>
     [
         new() { Code = "day", Title = "1 день", PriceRub = 10m },

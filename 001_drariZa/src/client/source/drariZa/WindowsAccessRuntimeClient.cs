@@ -228,7 +228,7 @@ public sealed class WindowsAccessRuntimeClient
     private readonly IWindowsAccessRuntimeApi api;
     private readonly WindowsAccessActionCoordinator actionCoordinator;
     private readonly IReadOnlyList<IWindowsAccessCapabilitySource> sources;
-    private readonly WindowsAccessRuntimeSchedule schedule;
+    private readonly WindowsAccessRuntimeSchedule schedule = new();
     private readonly BackgroundLoop background = new();
 
     public WindowsAccessRuntimeClient(
@@ -236,15 +236,13 @@ public sealed class WindowsAccessRuntimeClient
         WindowsAccessIdentity identity,
         IWindowsAccessRuntimeApi api,
         WindowsAccessActionCoordinator actionCoordinator,
-        IReadOnlyList<IWindowsAccessCapabilitySource> sources,
-        WindowsAccessRuntimeSchedule? schedule = null)
+        IReadOnlyList<IWindowsAccessCapabilitySource> sources)
     {
         this.bearerTokenProvider = bearerTokenProvider ?? throw new ArgumentNullException(nameof(bearerTokenProvider));
         this.identity = identity ?? throw new ArgumentNullException(nameof(identity));
         this.api = api ?? throw new ArgumentNullException(nameof(api));
         this.actionCoordinator = actionCoordinator ?? throw new ArgumentNullException(nameof(actionCoordinator));
         this.sources = sources ?? throw new ArgumentNullException(nameof(sources));
-        this.schedule = schedule ?? new WindowsAccessRuntimeSchedule();
     }
 
     public static WindowsAccessRuntimeClient CreateForCurrentUser() =>

@@ -69,10 +69,16 @@ public sealed class WindowsRemoteRdpConnectionOwner
             var authorization = new WindowsRdpClientBridgeAuthorization(session.SessionId, gateway.LocalAccessDeviceId, target,
                 privateName, socket.Session.Generation, session.GrantExpiresAt, socket.Session);
             using var bridgeEnded = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-            var watch = WatchAsync(gateway, session, socket.FirstRead, termination, bridgeEnded.Token);
+            var watch = WindowsRemoteWebRtcConnectionOwner.WatchAsync(gateway, session, socket.FirstRead, false, pollInterval, bridgeEnded.Token);
+            var launch = bridge.LaunchAuthorizedDetailedAsync(authorization, cancellationToken);
+            // A host stop, revoke or expiry ends the bridge.
+            if (await Task.WhenAny(launch, watch).ConfigureAwait(false) == watch && !cancellationToken.IsCancellationRequested)
+                termination.TrySetResult(watch.Result.State == WindowsRemoteContract.StateExpired
+                    ? WindowsRdpBridgeTermination.Expired
+                    : WindowsRdpBridgeTermination.Revoked);
             WindowsRdpBridgeResult result;
             try {
-                result = await bridge.LaunchAuthorizedDetailedAsync(authorization, cancellationToken).ConfigureAwait(false);
+                result = await launch.ConfigureAwait(false);
             } finally {
                 bridgeEnded.Cancel();
                 session = await watch.ConfigureAwait(false);
@@ -92,40 +98,6 @@ public sealed class WindowsRemoteRdpConnectionOwner
             }
         }
         progress?.Report(WindowsAccessRdpConnectionStage.Ended);
-    }
-
-    // Proves the first frame from the host, then keeps reading the session so that a host stop,
-    // revoke or expiry ends the bridge.
-    async Task<WindowsRemoteSessionSnapshot> WatchAsync(
-        WindowsRemoteGateway gateway,
-        WindowsRemoteSessionSnapshot session,
-        Task firstRead,
-        TaskCompletionSource<WindowsRdpBridgeTermination> termination,
-        CancellationToken cancellationToken)
-    {
-        var proved = false;
-        try {
-            while (!session.IsTerminal) {
-                var delay = Task.Delay(pollInterval, cancellationToken);
-                await (proved ? delay : Task.WhenAny(firstRead, delay)).ConfigureAwait(false);
-                cancellationToken.ThrowIfCancellationRequested();
-                try {
-                    if (!proved && firstRead.IsCompleted) {
-                        session = await gateway.ProveActiveAsync(session, false, cancellationToken).ConfigureAwait(false);
-                        proved = true;
-                    } else {
-                        session = await gateway.StatusAsync(session, cancellationToken).ConfigureAwait(false);
-                    }
-                } catch (WindowsAccessApiException) {
-                    // A missed round is read again on the next one.
-                }
-            }
-            termination.TrySetResult(session.State == WindowsRemoteContract.StateExpired
-                ? WindowsRdpBridgeTermination.Expired
-                : WindowsRdpBridgeTermination.Revoked);
-        } catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested) {
-        }
-        return session;
     }
 
     internal static void RequireLive(WindowsRemoteSessionSnapshot session)
