@@ -12,6 +12,7 @@ public sealed class DrariZaWindowsService : ServiceBase
     private readonly CoreManager _manager = new();
     private readonly ConnectIpMasqueWintunRunner _connectIpRunner = new();
     private readonly object _lock = new();
+    private readonly object _logLock = new();
     private readonly ConnectIpProtectedRxStaleWindow _connectIpProtectedRxStaleWindow = new();
     private readonly string _logDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "drariZa");
     private string LogPath => Path.Combine(_logDir, "service.log");
@@ -81,9 +82,12 @@ public sealed class DrariZaWindowsService : ServiceBase
         if (IsXrayAccessSpam(line)) return;
         try
         {
-            Directory.CreateDirectory(_logDir);
-            RotateLogIfNeeded(LogPath, 5 * 1024 * 1024, 3);
-            File.AppendAllText(LogPath, DateTime.Now.ToString("HH:mm:ss.fff") + " " + line + Environment.NewLine, Encoding.UTF8);
+            lock (_logLock)
+            {
+                Directory.CreateDirectory(_logDir);
+                RotateLogIfNeeded(LogPath, 5 * 1024 * 1024, 3);
+                File.AppendAllText(LogPath, DateTime.Now.ToString("HH:mm:ss.fff") + " " + line + Environment.NewLine, Encoding.UTF8);
+            }
         }
         catch { }
     }
@@ -547,7 +551,19 @@ public sealed class DrariZaWindowsService : ServiceBase
                     });
                 }
 
-                QueueConnectIpRunnerStart(launchMetadata, deviceId);
+                if (!QueueConnectIpRunnerStart(launchMetadata, deviceId))
+                {
+                    return JsonSerializer.Serialize(new
+                    {
+                        ok = false,
+                        bypassMode = IsAnyVpnRunning(),
+                        active_config_device_id = IsAnyVpnRunning() ? _activeConfigDeviceId : 0,
+                        error_code = "connect_ip_runner_busy",
+                        connectIpReady = false,
+                        connectIpActive = false,
+                        error = "connect-ip runner is running or starting for another device",
+                    });
+                }
                 var connectIpProof = _connectIpRunner.GetRuntimeProof();
                 var connectIpActive = IsConnectIpReady(connectIpProof) && _activeConfigDeviceId == deviceId;
 
@@ -561,7 +577,7 @@ public sealed class DrariZaWindowsService : ServiceBase
                     error_code = "",
                     error = _connectIpRunner.LastError,
                     health = _connectIpRunner.BuildLightweightServiceHealthText(),
-                    connectIpReady = true,
+                    connectIpReady = connectIpActive,
                     connectIpActive = connectIpActive,
                     connectIpFamilyMode = connectIpProof.FamilyMode,
                     connectIpTunPresent = connectIpProof.TunPresent,
@@ -716,7 +732,7 @@ public sealed class DrariZaWindowsService : ServiceBase
     private string BuildLightweightServiceHealthText()
     {
         string recoveryText;
-        lock (_lock)
+        // Read without _lock: a CONNECT-IP start holds it for up to 65 s, and status must answer meanwhile.
         {
             recoveryText =
                 "connect_ip_recovery_armed=" + _connectIpRecoveryArmed + Environment.NewLine +
@@ -856,7 +872,7 @@ public sealed class DrariZaWindowsService : ServiceBase
         }
     }
 
-    private void QueueConnectIpRunnerStart(JsonElement launchMetadata, int deviceId)
+    private bool QueueConnectIpRunnerStart(JsonElement launchMetadata, int deviceId)
     {
         var clonedMetadata = launchMetadata.Clone();
         _connectIpProtectedRxStaleWindow.Reset();
@@ -864,7 +880,7 @@ public sealed class DrariZaWindowsService : ServiceBase
         {
             if (_connectIpRunner.IsRunning || IsConnectIpStarting())
             {
-                return;
+                return _connectIpRecoveryDeviceId == deviceId;
             }
 
             var generation = Interlocked.Increment(ref _connectIpStartGeneration);
@@ -901,6 +917,7 @@ public sealed class DrariZaWindowsService : ServiceBase
                 Log("[connect-ip] runner active_config_device_id=" + _activeConfigDeviceId);
             }, _cts.Token);
         }
+        return true;
     }
 
     private bool StopConnectIpRunnerSafely(string source, int timeoutMs)

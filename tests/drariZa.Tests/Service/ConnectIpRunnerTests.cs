@@ -1,7 +1,11 @@
 extern alias service;
+using System.Diagnostics;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Text.Json;
 using Xunit;
 using Runner = service::drariZa.Service.ConnectIpMasqueWintunRunner;
+using WindowsService = service::drariZa.Service.DrariZaWindowsService;
 
 namespace drariZa.Tests.Service;
 
@@ -103,5 +107,29 @@ public sealed class ConnectIpRunnerTests : IDisposable
         Assert.Equal("connect_ip_protected_rx_stale", _runner.GetRuntimeProof().FailureCode);
         _runner.Stop();
         Assert.Equal("", _runner.GetRuntimeProof().FailureCode);
+    }
+
+    [Fact]
+    public void ServiceAnswersStatusWhileAConnectIpStartIsPending()
+    {
+        // The service as its pipe server runs it, without the Windows-only ServiceBase constructor.
+        var service = (WindowsService)RuntimeHelpers.GetUninitializedObject(typeof(WindowsService));
+        foreach (var field in typeof(WindowsService).GetFields(BindingFlags.NonPublic | BindingFlags.Instance)
+                     .Where(field => field.IsInitOnly && field.FieldType.GetConstructor(Type.EmptyTypes) is not null))
+            field.SetValue(service, Activator.CreateInstance(field.FieldType));
+        typeof(WindowsService).GetField("_connectIpRunner", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(service, _runner);
+        typeof(WindowsService).GetField("_logDir", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(service, _dir);
+        var handle = typeof(WindowsService).GetMethod("HandleRequest", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        JsonElement Request(object request) => JsonDocument.Parse((string)handle.Invoke(service, [JsonSerializer.Serialize(request)])!).RootElement;
+        Client("cat > /dev/null\nsleep 3");
+
+        Assert.Equal("starting", Request(new { command = "connect-ip", deviceId = 7, launchMetadata = Metadata() }).GetProperty("state").GetString());
+        Assert.True(SpinWait.SpinUntil(() => _runner.IsRunning, 5000));
+        var watch = Stopwatch.StartNew();
+        var status = Request(new { command = "status" });
+
+        Assert.True(watch.ElapsedMilliseconds < 1500, "status waited " + watch.ElapsedMilliseconds + " ms");
+        Assert.Equal("starting", status.GetProperty("state").GetString());
+        Assert.Equal("stopped", Request(new { command = "stop" }).GetProperty("state").GetString());
     }
 }
