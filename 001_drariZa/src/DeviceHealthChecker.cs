@@ -68,13 +68,13 @@ public static class DeviceHealthChecker
             xray.OutputDataReceived += (_, e) =>
             {
                 if (!string.IsNullOrWhiteSpace(e.Data))
-                    log.AppendLine("[xray] " + e.Data);
+                    lock (log) log.AppendLine("[xray] " + e.Data);
             };
 
             xray.ErrorDataReceived += (_, e) =>
             {
                 if (!string.IsNullOrWhiteSpace(e.Data))
-                    log.AppendLine("[xray] " + e.Data);
+                    lock (log) log.AppendLine("[xray] " + e.Data);
             };
 
             xray.Start();
@@ -130,6 +130,10 @@ public static class DeviceHealthChecker
                 Message = "Ошибка проверки доступа.",
                 Details = ex.Message
             };
+        }
+        finally
+        {
+            xray?.Dispose();
         }
     }
 

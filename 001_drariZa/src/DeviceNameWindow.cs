@@ -118,7 +118,7 @@ public sealed class DeviceNameWindow : Window
             if (e.Key == System.Windows.Input.Key.Escape)
                 DialogResult = false;
 
-            if (e.Key == System.Windows.Input.Key.Enter && !string.IsNullOrWhiteSpace(DeviceName))
+            if (e.Key == System.Windows.Input.Key.Enter && !string.IsNullOrWhiteSpace(DeviceName) && DeviceName.Length >= 2)
                 DialogResult = true;
         };
     }

@@ -203,7 +203,7 @@ public partial class MainWindow : Window
                 StatusBlock.Text = "Проверяю кабинет...";
                 me = await _clientApi.MeAsync(token);
             }
-            catch
+            catch (Exception ex) when (IsSessionExpiredException(ex))
             {
                 ClearClientAccount();
                 await LoginClientAccountAsync();

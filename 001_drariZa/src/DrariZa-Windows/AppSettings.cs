@@ -175,8 +175,12 @@ public class VlessProfile
                     endParen = cleanName.Length;
 
                 string technicalPart = cleanName.Substring(webMarker, Math.Max(0, endParen - webMarker));
+                int startParen = cleanName.LastIndexOfAny(new[] { '(', '[' }, webMarker);
+                string customerPart = (cleanName.Substring(0, startParen >= 0 ? startParen : webMarker) + " " + cleanName.Substring(Math.Min(cleanName.Length, endParen + 1))).Trim();
                 int dMarker = technicalPart.IndexOf("_d", StringComparison.OrdinalIgnoreCase);
-                if (dMarker >= 0)
+                if (customerPart.Length > 0)
+                    cleanName = customerPart;
+                else if (dMarker >= 0)
                 {
                     int restart = technicalPart.IndexOf("_", dMarker + 2, StringComparison.OrdinalIgnoreCase);
                     if (restart >= 0 && restart + 1 < technicalPart.Length)

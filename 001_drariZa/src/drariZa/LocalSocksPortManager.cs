@@ -13,7 +13,9 @@ public static class LocalSocksPortManager
 
     public static int SelectAvailablePort(string baseDirectory, int? preferredPort)
     {
-        var port = IsFree(DefaultPort) ? DefaultPort : AnyFreePort();
+        var port = preferredPort is int preferred && IsFree(preferred) ? preferred
+            : IsFree(DefaultPort) ? DefaultPort
+            : AnyFreePort();
         _selectedPort = port;
         try { File.WriteAllText(Path.Combine(baseDirectory, FileName), port.ToString()); } catch { }
         return port;

@@ -603,8 +603,9 @@ public partial class MainWindow
             if (proc == null)
                 return;
 
-            var output = await proc.StandardOutput.ReadToEndAsync();
+            var outputTask = proc.StandardOutput.ReadToEndAsync();
             var err = await proc.StandardError.ReadToEndAsync();
+            var output = await outputTask;
             await proc.WaitForExitAsync();
 
             OnLog("[curl stdout] " + output.Trim());

@@ -45,7 +45,7 @@ namespace drariZa
         private static string FormatMonitorStatusIcon(string status)
         {
             var lower = (status ?? "").ToLowerInvariant();
-            if (lower.Contains("healthy") || lower.Contains("online") || lower.Contains("ok"))
+            if (lower is "healthy" or "online" or "ok")
                 return "🟢";
             if (lower.Contains("warn") || lower.Contains("degraded") || lower.Contains("unstable"))
                 return "🟡";

@@ -58,4 +58,14 @@ public sealed class WindowsAccessEnrollmentTests
         Assert.False(untrusted.Enrolled);
         Assert.False(untrusted.CanEnroll);
     }
+
+    [Fact]
+    public async Task ABaseAddressKeepsItsPath()
+    {
+        var handler = new FakeAccessHandler((_, _) => (HttpStatusCode.OK, """{"devices":[]}"""));
+
+        await new WindowsAccessApi(new HttpClient(handler), new Uri("https://api.access-service.example/gateway")).ListDevicesAsync("token-1");
+
+        Assert.Equal("/gateway/v1/access/devices", handler.Requests.Single().Path);
+    }
 }

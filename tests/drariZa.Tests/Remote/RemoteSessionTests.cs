@@ -15,8 +15,8 @@ public sealed class RemoteSessionTests
     private static readonly string Folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
     private static readonly WindowsAccessIdentity Identity = WindowsAccessIdentityTests.Open(Path.Combine(Folder, "identity.bin"));
 
-    private static string Wire(string state, string source, string target, long generation = 0) =>
-        $$"""{"schema_version":"cybedex_remote_session_v1","session_id":"rs_abcdefghijklmnopqrstuvwxyz","source_access_device_id":"{{source}}","target_access_device_id":"{{target}}","rights":["screen","control"],"state":"{{state}}","transport_generation":{{generation}},"transport_admitted":false,"transport_admission_cursor":0,"control_approved":true,"host_capture_proved":false,"viewer_first_frame_proved":false,"grant_expires_at":4102444800000,"ice_servers":[]}""";
+    private static string Wire(string state, string source, string target, long generation = 0, string rights = "\"screen\",\"control\"") =>
+        $$"""{"schema_version":"cybedex_remote_session_v1","session_id":"rs_abcdefghijklmnopqrstuvwxyz","source_access_device_id":"{{source}}","target_access_device_id":"{{target}}","rights":[{{rights}}],"state":"{{state}}","transport_generation":{{generation}},"transport_admitted":false,"transport_admission_cursor":0,"control_approved":true,"host_capture_proved":false,"viewer_first_frame_proved":false,"grant_expires_at":4102444800000,"ice_servers":[]}""";
 
     private static (HttpStatusCode, string) Remote(string state, string source, string target, long generation = 0) =>
         (HttpStatusCode.OK, $$"""{"remote":{{Wire(state, source, target, generation)}},"cursor":1,"signals":[]}""");
@@ -64,13 +64,14 @@ public sealed class RemoteSessionTests
     }
 
     [Theory]
-    [InlineData(false, "deny")]
-    [InlineData(true, "accept_screen_control")]
-    public async Task HostLoopSendsTheUsersDecisionAndOnAcceptReadsTheOffer(bool accept, string intent)
+    [InlineData(false, "deny", "\"screen\",\"control\"")]
+    [InlineData(true, "accept_screen_control", "\"screen\",\"control\"")]
+    [InlineData(true, "accept_screen", "\"screen\"")]
+    public async Task HostLoopSendsTheUsersDecisionAndOnAcceptReadsTheOffer(bool accept, string intent, string rights)
     {
         var handler = new FakeAccessHandler((path, _) => path switch
         {
-            "/v1/access/remote/sessions/inbox" => (HttpStatusCode.OK, $$"""{"requests":[{{Wire("requested", Peer, Local)}}]}"""),
+            "/v1/access/remote/sessions/inbox" => (HttpStatusCode.OK, $$"""{"requests":[{{Wire("requested", Peer, Local, 0, rights)}}]}"""),
             "/v1/access/devices" => (HttpStatusCode.OK,
                 $$"""{"devices":[{{FakeAccessHandler.DeviceJson().Replace(Local, Peer).Replace("Office PC", "Home PC")}}]}"""),
             "/v1/access/remote/sessions/decision" => Remote(accept ? "accepted" : "denied", Peer, Local),

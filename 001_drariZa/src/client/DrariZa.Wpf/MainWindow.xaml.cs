@@ -137,6 +137,10 @@ public partial class MainWindow : Window
                 _serviceActiveConfigDeviceId = 0;
                 stopped = !response.IsRunning;
             }
+            else if (response is not null)
+            {
+                _serviceModeAvailable = true;
+            }
             else
             {
                 await Task.Run(() => _manager.Stop());
@@ -267,7 +271,7 @@ public partial class MainWindow : Window
             return "Не удалось применить DNS VPN. Нажмите “Восстановить VPN”, затем попробуйте ещё раз.";
 
         if (text.Contains("Служба drariZa", StringComparison.OrdinalIgnoreCase) ||
-            text.Contains("service", StringComparison.OrdinalIgnoreCase))
+            (text.Contains("service", StringComparison.OrdinalIgnoreCase) && !text.Contains("error_code=", StringComparison.OrdinalIgnoreCase)))
             return "Не удалось запустить системную службу drariZa. Переустановите клиент или запустите приложение от имени администратора.";
 
         if (text.Contains("IPv4", StringComparison.OrdinalIgnoreCase) ||

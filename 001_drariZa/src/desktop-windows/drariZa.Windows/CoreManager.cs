@@ -195,6 +195,8 @@ public sealed class CoreManager
     {
         Kill(_tun2proxy);
         Kill(_xray);
+        _tun2proxy?.Dispose();
+        _xray?.Dispose();
         _tun2proxy = null;
         _xray = null;
         if (_serverIp.Length > 0)

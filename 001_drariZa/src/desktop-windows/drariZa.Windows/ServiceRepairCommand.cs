@@ -14,7 +14,7 @@ public static class ServiceRepairCommand
                             "powershell.exe -NoProfile -ExecutionPolicy Bypass -Command \"Get-NetAdapter -IncludeHidden -ErrorAction SilentlyContinue | Where-Object { $_.Name -like 'drariZa-TUN*' } | ForEach-Object { Set-DnsClientServerAddress -InterfaceAlias $_.Name -ResetServerAddresses -ErrorAction SilentlyContinue; Disable-NetAdapter -Name $_.Name -Confirm:$false -ErrorAction SilentlyContinue }\" & " +
                             "sc.exe stop drariZaService & " +
                             "sc.exe delete drariZaService & " +
-                            $"sc.exe create drariZaService binPath= \"{exePath}\" start= auto DisplayName= \"drariZa Service\" & " +
+                            $"sc.exe create drariZaService binPath= \"\\\"{exePath}\\\"\" start= auto DisplayName= \"drariZa Service\" & " +
                             "sc.exe failure drariZaService reset= 86400 actions= restart/5000/restart/10000/none/60000 & " +
                             "sc.exe failureflag drariZaService 1 & " +
                             "sc.exe start drariZaService";

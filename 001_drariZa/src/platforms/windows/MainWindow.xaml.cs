@@ -557,7 +557,7 @@ public partial class MainWindow
 
         SetActiveNav("account");
         try { HomePage.Visibility = WpfVisibility.Collapsed; } catch { }
-        AccountPage.Visibility = WpfVisibility.Collapsed;
+        AccountPage.Visibility = WpfVisibility.Visible;
         ServicePage.Visibility = WpfVisibility.Collapsed;
         DevicesPage.Visibility = WpfVisibility.Collapsed;
         AddPage.Visibility = WpfVisibility.Collapsed;

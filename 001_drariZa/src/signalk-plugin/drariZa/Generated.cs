@@ -129,7 +129,7 @@ namespace drariZa
         }
 
         private async Task<T> SendJsonAsync<T>(HttpMethod method, string path, string bearerToken, object? payload, CancellationToken cancellationToken) {
-            using HttpRequestMessage request = new(method, new Uri(baseUri, path));
+            using HttpRequestMessage request = new(method, new Uri(baseUri, path.TrimStart('/')));
             request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", WindowsAccessContract.RequireBearerToken(bearerToken));
             request.Headers.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json"));
             if (payload is not null) request.Content = new StringContent(JsonSerializer.Serialize(payload, JsonOptions), System.Text.Encoding.UTF8, "application/json");
@@ -444,7 +444,7 @@ namespace drariZa
             byte[]? requestBody = null;
             byte[]? responseBody = null;
             try {
-                using HttpRequestMessage request = new(method, new Uri(baseUri, path));
+                using HttpRequestMessage request = new(method, new Uri(baseUri, path.TrimStart('/')));
                 request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", WindowsAccessContract.RequireBearerToken(bearerToken));
                 request.Headers.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json"));
                 request.Headers.CacheControl = new System.Net.Http.Headers.CacheControlHeaderValue { NoStore = true };
@@ -604,7 +604,7 @@ namespace drariZa
             byte[]? requestBody = null;
             byte[]? responseBody = null;
             try {
-                using HttpRequestMessage request = new(HttpMethod.Post, new Uri(baseUri, path));
+                using HttpRequestMessage request = new(HttpMethod.Post, new Uri(baseUri, path.TrimStart('/')));
                 request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", WindowsAccessContract.RequireBearerToken(bearerToken));
                 request.Headers.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json"));
                 request.Headers.CacheControl = new System.Net.Http.Headers.CacheControlHeaderValue { NoStore = true };

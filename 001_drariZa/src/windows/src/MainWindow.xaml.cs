@@ -374,7 +374,8 @@ public partial class MainWindow : Window
         var uIdx = name.IndexOf("web_u", StringComparison.OrdinalIgnoreCase);
         if (uIdx < 0)
         {
-            uIdx = name.IndexOf("u", StringComparison.OrdinalIgnoreCase);
+            var idMatch = System.Text.RegularExpressions.Regex.Match(name, @"u\d+_d", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            uIdx = idMatch.Success ? idMatch.Index : -1;
         }
 
         if (uIdx >= 0)
@@ -390,8 +391,14 @@ public partial class MainWindow : Window
             }
 
             var suffix = name.Substring(uIdx, Math.Max(0, end - uIdx));
+            var startParen = name.LastIndexOfAny(new[] { '(', '[' }, uIdx);
+            var customerPart = (name.Substring(0, startParen >= 0 ? startParen : uIdx) + " " + name.Substring(Math.Min(name.Length, end + 1))).Trim();
             var devIdx = suffix.IndexOf("_d", StringComparison.OrdinalIgnoreCase);
-            if (devIdx >= 0)
+            if (customerPart.Length > 0)
+            {
+                name = customerPart;
+            }
+            else if (devIdx >= 0)
             {
                 var after = suffix.IndexOf("_", devIdx + 2, StringComparison.OrdinalIgnoreCase);
                 name = after >= 0 && after + 1 < suffix.Length

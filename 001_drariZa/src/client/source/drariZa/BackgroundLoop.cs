@@ -27,6 +27,12 @@ internal sealed class BackgroundLoop
             running = loop;
             loop = null;
         }
-        if (running is not null) await running;
+        try
+        {
+            if (running is not null) await running;
+        }
+        catch (OperationCanceledException)
+        {
+        }
     }
 }

@@ -129,7 +129,7 @@ public sealed class WindowsRemoteGateway
         WindowsRemoteSessionSnapshot session,
         bool accept,
         CancellationToken cancellationToken = default)
-        => await DecideAsync(session, accept, accept, cancellationToken);
+        => await DecideAsync(session, accept, accept && session.ControlRequested, cancellationToken);
 
     public async Task<WindowsRemoteSessionSnapshot> DecideAsync(
         WindowsRemoteSessionSnapshot session,

@@ -855,14 +855,14 @@ public sealed class WindowsRdpSystemClientLauncher : IWindowsRdpSystemClient,
                     path = createdPath;
                     createdPath = null;
                 }
+                cancellationRegistration.Dispose();
+                cancellation.Dispose();
                 if (path is not null &&
                     !await DeleteWithinAsync(store, path))
                 {
                     throw new WindowsRdpSystemClientCleanupException(
                         "rdp_descriptor_cleanup_failed");
                 }
-                cancellationRegistration.Dispose();
-                cancellation.Dispose();
                 if (!workerClean)
                 {
                     throw new WindowsRdpSystemClientCleanupException(

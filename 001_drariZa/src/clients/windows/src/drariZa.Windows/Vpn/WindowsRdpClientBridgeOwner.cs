@@ -191,6 +191,8 @@ public sealed class WindowsRdpClientBridgeOwner : IWindowsRdpSystemClient
 
                 await Task.WhenAny(accept, clientSession.Completion,
                     session.Termination, expiry, cancelledSource.Task);
+                if (accept.IsCompletedSuccessfully)
+                    handoff = accept.Result;
                 if (TryPriority(session, effectiveExpiry, expiry, cancellationToken, out var afterAccept))
                     return afterAccept;
                 if (clientSession.Completion.IsCompleted)
