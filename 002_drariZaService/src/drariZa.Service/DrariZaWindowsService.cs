@@ -345,7 +345,7 @@ public sealed class DrariZaWindowsService : ServiceBase
             if (!_connectIpRecoveryArmed ||
                 _connectIpRecoveryMetadata.ValueKind != JsonValueKind.Object ||
                 _connectIpRecoveryDeviceId <= 0 ||
-                _connectIpRecoveryAttempts >= 5)
+                _connectIpRecoveryAttempts >= ConnectIpRuntimeRecoveryPolicy.MaxAttempts)
             {
                 return;
             }
@@ -383,7 +383,7 @@ public sealed class DrariZaWindowsService : ServiceBase
             }
         }
 
-        var result = StartConnectIpRunnerSafely("runtime recovery", metadata, deviceId, 65000);
+        var result = StartConnectIpRunnerSafely("runtime recovery", metadata, deviceId, WindowsConnectIpStartupBudget.RunnerTimeoutMs);
         if (generation != Volatile.Read(ref _connectIpStartGeneration))
         {
             if (result.Ok || _connectIpRunner.IsRunning)
@@ -731,15 +731,12 @@ public sealed class DrariZaWindowsService : ServiceBase
 
     private string BuildLightweightServiceHealthText()
     {
-        string recoveryText;
         // Read without _lock: a CONNECT-IP start holds it for up to 65 s, and status must answer meanwhile.
-        {
-            recoveryText =
-                "connect_ip_recovery_armed=" + _connectIpRecoveryArmed + Environment.NewLine +
-                "connect_ip_recovery_in_flight=" + (Volatile.Read(ref _connectIpRecoveryInFlight) != 0) + Environment.NewLine +
-                "connect_ip_recovery_attempts=" + _connectIpRecoveryAttempts + Environment.NewLine +
-                "connect_ip_recovery_max_attempts=" + 5;
-        }
+        var recoveryText =
+            "connect_ip_recovery_armed=" + _connectIpRecoveryArmed + Environment.NewLine +
+            "connect_ip_recovery_in_flight=" + (Volatile.Read(ref _connectIpRecoveryInFlight) != 0) + Environment.NewLine +
+            "connect_ip_recovery_attempts=" + _connectIpRecoveryAttempts + Environment.NewLine +
+            "connect_ip_recovery_max_attempts=" + ConnectIpRuntimeRecoveryPolicy.MaxAttempts;
 
         return _manager.BuildLightweightServiceHealthText()
             + Environment.NewLine
@@ -891,7 +888,7 @@ public sealed class DrariZaWindowsService : ServiceBase
             _connectIpHealthySince = null;
             _connectIpStartTask = Task.Run(() =>
             {
-                var result = StartConnectIpRunnerSafely("pipe connect-ip async", clonedMetadata, deviceId, 65000);
+                var result = StartConnectIpRunnerSafely("pipe connect-ip async", clonedMetadata, deviceId, WindowsConnectIpStartupBudget.RunnerTimeoutMs);
                 if (generation != Volatile.Read(ref _connectIpStartGeneration))
                 {
                     if (result.Ok || _connectIpRunner.IsRunning)
