@@ -46,11 +46,11 @@ public sealed class WindowsAccessRdpConnectionOwner
         var bearerToken = WindowsAccessContract.RequireBearerToken(bearerTokenProvider());
         try {
             await using var action = await actionCoordinator.EnterAsync(cancellationToken).ConfigureAwait(false);
-            var status = await ((IWindowsAccessRuntimeApi)api).InspectAsync(bearerToken, identity.Descriptor, cancellationToken).ConfigureAwait(false);
+            var status = await api.InspectAsync(bearerToken, identity.Descriptor, cancellationToken).ConfigureAwait(false);
             var source = RequireSourceDevice(status);
             if (string.Equals(source.AccessDeviceId, targetAccessDeviceId, StringComparison.Ordinal))
                 throw new WindowsAccessApiException(null, "access_rdp_source_target_same");
-            var sourceRuntime = await ((IWindowsAccessRuntimeApi)api).GetRuntimeAsync(bearerToken, source.AccessDeviceId, cancellationToken).ConfigureAwait(false);
+            var sourceRuntime = await api.GetRuntimeAsync(bearerToken, source.AccessDeviceId, cancellationToken).ConfigureAwait(false);
             var observedSequence = RequireClientRuntime(sourceRuntime, source);
             var serverNow = DateTimeOffset.FromUnixTimeMilliseconds(sourceRuntime.ServerTimeUnixMilliseconds);
             var issuePoint = action.Next(observedSequence, serverNow);
