@@ -40,13 +40,13 @@ public sealed class WindowsAccessActionCoordinator
             throw new ArgumentOutOfRangeException(nameof(serverSequence),
                 "access_action_sequence_invalid");
 
-        var localSequence = proposedObservedAt.ToUniversalTime().ToUnixTimeMilliseconds();
-        if (localSequence <= 0)
+        var localObservedAt = proposedObservedAt.ToUniversalTime().ToUnixTimeMilliseconds();
+        if (localObservedAt <= 0)
             throw new ArgumentOutOfRangeException(nameof(proposedObservedAt),
                 "access_action_observed_at_invalid");
 
         var sequence = checked(Math.Max(serverSequence, committedSequence) + 1);
-        var observedAt = Math.Max(localSequence,
+        var observedAt = Math.Max(localObservedAt,
             checked(committedObservedAtUnixMilliseconds + 1));
         return new WindowsAccessActionPoint(sequence,
             DateTimeOffset.FromUnixTimeMilliseconds(observedAt));
