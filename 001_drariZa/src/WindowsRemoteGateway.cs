@@ -248,11 +248,10 @@ public sealed class WindowsRemoteGateway
         bool hostCapture,
         CancellationToken cancellationToken = default)
     {
-        var peer = Peer(session);
         return RequireRemote((await PostAsync<WindowsRemoteSingleResponseWire>(
                 "/v1/access/remote/sessions/active",
                 "active_proof",
-                peer,
+                Peer(session),
                 session.SessionId,
                 session.TransportGeneration,
                 hostCapture
