@@ -87,7 +87,7 @@ public sealed class WindowsRdpClientBridgeOwner : IWindowsRdpSystemClient
         IWindowsRdpLoopbackClientSession? clientSession = null;
         Task<WindowsRdpBridgeTermination>? duplex = null;
         var termination = WindowsRdpBridgeTermination.LocalEndpointUnavailable;
-        bool retainResource = true;
+        bool cleanupClean = true;
         bool ownedStreamOwnershipStarted = false;
         object? ownershipFault = null;
 
@@ -105,21 +105,21 @@ public sealed class WindowsRdpClientBridgeOwner : IWindowsRdpSystemClient
             }
 
             joined.Cancel();
-            retainResource &= StopListener(ref listener);
+            cleanupClean &= StopListener(ref listener);
             if (clientAttempt is not null)
             {
                 IWindowsRdpLoopbackClientStartAttempt c = clientAttempt;
-                retainResource &= WindowsRdpBridgeContract.AbortNoThrow(c.Abort);
+                cleanupClean &= WindowsRdpBridgeContract.AbortNoThrow(c.Abort);
             }
             if (clientSession is not null)
             {
                 IWindowsRdpLoopbackClientSession c = clientSession;
-                retainResource &= WindowsRdpBridgeContract.AbortNoThrow(c.Abort);
+                cleanupClean &= WindowsRdpBridgeContract.AbortNoThrow(c.Abort);
             }
             if (connection is not null)
-                retainResource &= connection.Abort();
-            retainResource &= session.Abort();
-            retainResource &= DisposeClient(handoff);
+                cleanupClean &= connection.Abort();
+            cleanupClean &= session.Abort();
+            cleanupClean &= DisposeClient(handoff);
             var connectionCleanup = WindowsRdpBridgeContract.TryDisposeWithinAsync(
                 connection, cleanupTimeout);
             var nativeCleanup = WindowsRdpBridgeContract.TryDisposeWithinAsync(
@@ -142,12 +142,12 @@ public sealed class WindowsRdpClientBridgeOwner : IWindowsRdpSystemClient
                 connectionCleanup, nativeCleanup, clientCleanup, sessionCleanup,
                 authorizationCleanup, accepted, joinedDuplex, clientJoin,
                 processJoin, expiryJoin);
-            foreach (bool result in results) retainResource &= result;
+            foreach (bool result in results) cleanupClean &= result;
             if (duplex is not null &&
                 duplex.IsCompletedSuccessfully &&
                 duplex.Result == WindowsRdpBridgeTermination.CleanupFailed)
             {
-                retainResource = false;
+                cleanupClean = false;
             }
             object? fault = ownershipFault;
             if (fault is not null)
@@ -156,7 +156,7 @@ public sealed class WindowsRdpClientBridgeOwner : IWindowsRdpSystemClient
                 throw (Exception)fault;
             }
             ownershipFault = null;
-            return new WindowsRdpBridgeResult(termination, retainResource);
+            return new WindowsRdpBridgeResult(termination, cleanupClean);
         }
         finally
         {
@@ -201,7 +201,7 @@ public sealed class WindowsRdpClientBridgeOwner : IWindowsRdpSystemClient
                     return WindowsRdpBridgeTermination.LocalEndpointUnavailable;
                 TcpClient accepted = await accept;
                 handoff = accepted;
-                retainResource &= StopListener(ref listener);
+                cleanupClean &= StopListener(ref listener);
                 if (accepted.Client.RemoteEndPoint is not IPEndPoint remote ||
                     !IPAddress.IsLoopback(remote.Address) ||
                     !VerifyPeer(endpoint, remote, clientSession.ProcessId))
