@@ -108,13 +108,11 @@ public sealed class WindowsRdpClientBridgeOwner : IWindowsRdpSystemClient
             cleanupClean &= StopListener(ref listener);
             if (clientAttempt is not null)
             {
-                IWindowsRdpLoopbackClientStartAttempt c = clientAttempt;
-                cleanupClean &= WindowsRdpBridgeContract.AbortNoThrow(c.Abort);
+                cleanupClean &= WindowsRdpBridgeContract.AbortNoThrow(clientAttempt.Abort);
             }
             if (clientSession is not null)
             {
-                IWindowsRdpLoopbackClientSession c = clientSession;
-                cleanupClean &= WindowsRdpBridgeContract.AbortNoThrow(c.Abort);
+                cleanupClean &= WindowsRdpBridgeContract.AbortNoThrow(clientSession.Abort);
             }
             if (connection is not null)
                 cleanupClean &= connection.Abort();
@@ -149,11 +147,10 @@ public sealed class WindowsRdpClientBridgeOwner : IWindowsRdpSystemClient
             {
                 cleanupClean = false;
             }
-            object? fault = ownershipFault;
-            if (fault is not null)
+            if (ownershipFault is not null)
             {
-                if (fault is Exception exception) ExceptionDispatchInfo.Capture(exception).Throw();
-                throw (Exception)fault;
+                if (ownershipFault is Exception exception) ExceptionDispatchInfo.Capture(exception).Throw();
+                throw (Exception)ownershipFault;
             }
             ownershipFault = null;
             return new WindowsRdpBridgeResult(termination, cleanupClean);
