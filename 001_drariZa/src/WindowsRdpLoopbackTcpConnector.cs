@@ -105,7 +105,7 @@ namespace drariZa
     {
       return new WindowsRdpLoopbackConnection(
         client.GetStream(),
-        _ => WindowsRdpBridgeContract.BeginSynchronousHalfClose(() => ShutdownSend(client), _),
+        token => WindowsRdpBridgeContract.BeginSynchronousHalfClose(() => ShutdownSend(client), token),
         client.Dispose,
         () => { client.Dispose(); return ValueTask.CompletedTask; });
     }
