@@ -1072,7 +1072,7 @@ public sealed class WindowsRdpSystemClientLauncher : IWindowsRdpSystemClient,
             {
                 throw new InvalidOperationException("rdp_system_client_unavailable");
             }
-            var started = Process.Start(new ProcessStartInfo
+            var process = Process.Start(new ProcessStartInfo
             {
                 FileName = client,
                 UseShellExecute = false,
@@ -1080,11 +1080,10 @@ public sealed class WindowsRdpSystemClientLauncher : IWindowsRdpSystemClient,
                 WorkingDirectory = system,
                 ArgumentList = { fullDescriptorPath }
             });
-            if (started is null)
+            if (process is null)
             {
                 throw new InvalidOperationException("rdp_system_client_start_failed");
             }
-            Process process = started;
             try
             {
                 return new WindowsRdpNativeProcess(process);
