@@ -7,7 +7,7 @@ public static class XrayConfigFactory
 {
     public static string Build(VlessProfile profile)
     {
-        return Build(profile, 10808);
+        return Build(profile, LocalSocksPortManager.DefaultPort);
     }
 
     public static string Build(VlessProfile profile, int localSocksPort)
