@@ -63,8 +63,8 @@ public static class WindowsTunnelSpecParser
     {
         spec = new WindowsTunnelSpec(); error = "";
         var assigned = route.AssignedClientIpv4 ?? snapshot.AssignedClientIpv4 ?? "";
-        var dns = WindowsRouteSnapshotParserReadString(route.Launch, "dns_server");
-        var mtu = WindowsRouteSnapshotParserReadInt(route.Launch, "mtu") ?? 1200;
+        var dns = ReadLaunchString(route.Launch, "dns_server");
+        var mtu = ReadLaunchInt(route.Launch, "mtu") ?? 1200;
         var egress = endpoint.ExpectedEgressIpv4.Where(IsStrictIpv4).Distinct(StringComparer.Ordinal).ToArray();
         if (!IsStrictIpv4(assigned) || !IsStrictIpv4(dns) || mtu < 576 || mtu > 9000 || egress.Length == 0)
             { error = "legacy_ipv4_contract_incomplete"; return false; }
@@ -155,8 +155,8 @@ public static class WindowsTunnelSpecParser
     {
         var pieces = value.Split('/'); return pieces.Length == 2 && IPAddress.TryParse(pieces[0], out var address) && int.TryParse(pieces[1], out var prefix) ? address!.ToString() + "/" + prefix.ToString(CultureInfo.InvariantCulture) : value;
     }
-    private static string WindowsRouteSnapshotParserReadString(Dictionary<string, JsonElement>? values, string key)
+    private static string ReadLaunchString(Dictionary<string, JsonElement>? values, string key)
         => values is not null && values.TryGetValue(key, out var item) && item.ValueKind == JsonValueKind.String && IsExact(item.GetString(), out var text) ? text : "";
-    private static int? WindowsRouteSnapshotParserReadInt(Dictionary<string, JsonElement>? values, string key)
+    private static int? ReadLaunchInt(Dictionary<string, JsonElement>? values, string key)
         => values is not null && values.TryGetValue(key, out var item) && item.ValueKind == JsonValueKind.Number && item.TryGetInt32(out var number) ? number : null;
 }
