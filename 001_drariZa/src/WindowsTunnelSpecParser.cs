@@ -35,19 +35,19 @@ public static class WindowsTunnelSpecParser
             { error = "tunnel_spec_invalid"; return false; }
         var hasIpv4 = family is "ipv4_only" or "dual_stack";
         var hasIpv6 = family is "ipv6_only" or "dual_stack" or "nat64";
-        if (!ReadFamily(value, "ipv4", hasIpv4, AddressFamily.InterNetwork, out var v4, out var d4, out var r4, out var m4, out var p4) ||
-            !ReadFamily(value, "ipv6", hasIpv6, AddressFamily.InterNetworkV6, out var v6, out var d6, out var r6, out var m6, out var p6) ||
+        if (!ReadFamily(value, "ipv4", hasIpv4, AddressFamily.InterNetwork, out var assignedIpv4, out var dnsIpv4, out var routesIpv4, out var metricIpv4, out var egressIpv4) ||
+            !ReadFamily(value, "ipv6", hasIpv6, AddressFamily.InterNetworkV6, out var assignedIpv6, out var dnsIpv6, out var routesIpv6, out var metricIpv6, out var egressIpv6) ||
             !ReadCidrs(value, "expected_egress_ipv6_prefixes", AddressFamily.InterNetworkV6, false, out var prefixes))
             { error = "tunnel_spec_family_invalid"; return false; }
-        if (hasIpv6 && p6.Count == 0 && prefixes.Count == 0) { error = "tunnel_spec_expected_egress_ipv6_missing"; return false; }
+        if (hasIpv6 && egressIpv6.Count == 0 && prefixes.Count == 0) { error = "tunnel_spec_expected_egress_ipv6_missing"; return false; }
         if (!hasIpv6 && prefixes.Count != 0) { error = "tunnel_spec_expected_egress_ipv6_unexpected"; return false; }
         var nat64 = OptionalString(value, "nat64_prefix");
         if (family == "nat64" && !TryNetworkCidr(nat64, AddressFamily.InterNetworkV6) || family != "nat64" && nat64 != "") 
             { error = "tunnel_spec_nat64_invalid"; return false; }
         spec = new WindowsTunnelSpec {
-            SchemaVersion = schema, FamilyMode = family, AssignedIpv4Cidr = v4, AssignedIpv6Cidr = v6,
-            DnsIpv4 = d4, DnsIpv6 = d6, RoutesIpv4 = r4, RoutesIpv6 = r6, Mtu = mtu,
-            RouteMetricIpv4 = m4, RouteMetricIpv6 = m6, ExpectedEgressIpv4 = p4, ExpectedEgressIpv6 = p6,
+            SchemaVersion = schema, FamilyMode = family, AssignedIpv4Cidr = assignedIpv4, AssignedIpv6Cidr = assignedIpv6,
+            DnsIpv4 = dnsIpv4, DnsIpv6 = dnsIpv6, RoutesIpv4 = routesIpv4, RoutesIpv6 = routesIpv6, Mtu = mtu,
+            RouteMetricIpv4 = metricIpv4, RouteMetricIpv6 = metricIpv6, ExpectedEgressIpv4 = egressIpv4, ExpectedEgressIpv6 = egressIpv6,
             ExpectedEgressIpv6Prefixes = prefixes, Nat64Prefix = nat64, LeakPolicy = leakPolicy
         };
         return true;
