@@ -14,7 +14,7 @@ public sealed class DrariZaServiceResponse
     [JsonPropertyName("health")] public string ServiceHealth { get; set; }
     [JsonPropertyName("active_config_device_id")] public int ActiveConfigDeviceId { get; set; }
     [JsonPropertyName("launchMetadataAccepted")] public bool LaunchMetadataAccepted { get; set; }
-    [JsonPropertyName("connectIpReady")] public bool ConnectIpProof { get; set; }
+    [JsonPropertyName("connectIpReady")] public bool ConnectIpReady { get; set; }
     [JsonPropertyName("connectIpFamilyMode")] public string ConnectIpFamilyMode { get; set; }
     [JsonPropertyName("connectIpTunPresent")] public bool ConnectIpTunPresent { get; set; }
     [JsonPropertyName("connectIpDns")] public bool ConnectIpDns { get; set; }

@@ -6,7 +6,7 @@ public static class WindowsConnectIpServiceReadiness
     {
         return response?.Ok == true &&
                response.IsRunning &&
-               response.ConnectIpProof &&
+               response.ConnectIpReady &&
                string.Equals(response.State, "connected", StringComparison.OrdinalIgnoreCase) &&
                response.ConnectIpTunPresent &&
                response.ConnectIpDns &&

@@ -28,7 +28,7 @@ public class SafeModeAndReadinessTests
 
     private static DrariZaServiceResponse Ready() => new()
     {
-        Ok = true, IsRunning = true, State = "connected", ConnectIpProof = true, ConnectIpTunPresent = true,
+        Ok = true, IsRunning = true, State = "connected", ConnectIpReady = true, ConnectIpTunPresent = true,
         ConnectIpDns = true, ConnectIpHttps = true, ConnectIpExpectedEgress = true, ConnectIpLeakFree = true,
         ConnectIpMasqueTx = 1, ConnectIpMasqueRx = 1, ConnectIpWintunTx = 1, ConnectIpWintunRx = 1
     };
