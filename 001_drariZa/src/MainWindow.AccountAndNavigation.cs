@@ -63,7 +63,8 @@ using WpfMouseButtonState = System.Windows.Input.MouseButtonState;
 namespace drariZa;
 
 public partial class MainWindow
-{void ApplySidePanelFrame(double width, double labelProgress, double arrowAngle)
+{
+    void ApplySidePanelFrame(double width, double labelProgress, double arrowAngle)
     {
         try { SidePanelColumn.Width = new GridLength(width); } catch { }
 
