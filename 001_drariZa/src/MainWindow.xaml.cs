@@ -13,20 +13,6 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Input;
 using System.Windows.Controls;
-using WpfColor = System.Windows.Media.Color;
-using WpfButton = System.Windows.Controls.Button;
-using WpfBrushes = System.Windows.Media.Brushes;
-using WpfRectangle = System.Windows.Shapes.Rectangle;
-using WpfLine = System.Windows.Shapes.Line;
-using WpfPath = System.Windows.Shapes.Path;
-using WpfColorConverter = System.Windows.Media.ColorConverter;
-using WpfCursors = System.Windows.Input.Cursors;
-using WpfImage = System.Windows.Controls.Image;
-using WpfLinearGradientBrush = System.Windows.Media.LinearGradientBrush;
-using WpfSolidColorBrush = System.Windows.Media.SolidColorBrush;
-using WpfTextBox = System.Windows.Controls.TextBox;
-using WpfPasswordBox = System.Windows.Controls.PasswordBox;
-using WpfMessageBox = System.Windows.MessageBox;
 
 namespace drariZa;
 
