@@ -131,7 +131,7 @@ public partial class MainWindow : Window
                 : isSystem
                     ? new Thickness(50, 0, 50, 8)
                     : new Thickness(0, 0, 80, 8),
-            HorizontalAlignment = isSystem ? HorizontalAlignment.Center : StretchHorizontalAlignment(isUser)
+            HorizontalAlignment = isSystem ? HorizontalAlignment.Center : SenderHorizontalAlignment(isUser)
         };
 
         var stack = new StackPanel();
@@ -169,7 +169,7 @@ public partial class MainWindow : Window
         SupportMessagesPanel.Children.Add(container);
     }
 
-    private static HorizontalAlignment StretchHorizontalAlignment(bool isUser) =>
+    private static HorizontalAlignment SenderHorizontalAlignment(bool isUser) =>
         isUser ? HorizontalAlignment.Right : HorizontalAlignment.Left;
 
     private void ScrollSupportToBottom()
