@@ -88,7 +88,7 @@ public partial class MainWindow
         _sidePanelAnimationTimer.Tick += (_, _) =>
         {
             double elapsedMs = (DateTime.UtcNow - _sidePanelAnimationStartedAt).TotalMilliseconds;
-            const double durationMs = 190;
+            const double durationMs = SidePanelAnimationMs;
 
             double eased = EaseSidePanel(elapsedMs / durationMs);
 
