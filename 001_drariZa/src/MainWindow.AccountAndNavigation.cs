@@ -12,58 +12,15 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
-using WpfApplication = System.Windows.Application;
-using WpfClipboard = System.Windows.Clipboard;
-using WpfColor = System.Windows.Media.Color;
-using WpfColorConverter = System.Windows.Media.ColorConverter;
-using WpfPoint = System.Windows.Point;
-using WpfButton = System.Windows.Controls.Button;
-using WpfContextMenu = System.Windows.Controls.ContextMenu;
-using WpfCheckBox = System.Windows.Controls.CheckBox;
-using WpfColumnDefinition = System.Windows.Controls.ColumnDefinition;
-using WpfGrid = System.Windows.Controls.Grid;
-using WpfImage = System.Windows.Controls.Image;
-using WpfImageSource = System.Windows.Media.ImageSource;
-using WpfListBox = System.Windows.Controls.ListBox;
-using WpfListView = System.Windows.Controls.ListView;
-using WpfHorizontalAlignment = System.Windows.HorizontalAlignment;
-using WpfMessageBox = System.Windows.MessageBox;
-using WpfMessageBoxButton = System.Windows.MessageBoxButton;
-using WpfMessageBoxImage = System.Windows.MessageBoxImage;
-using WpfMessageBoxResult = System.Windows.MessageBoxResult;
-using WpfPanel = System.Windows.Controls.Panel;
-using WpfParagraph = System.Windows.Documents.Paragraph;
-using WpfProgressBar = System.Windows.Controls.ProgressBar;
-using WpfResourceDictionary = System.Windows.ResourceDictionary;
-using WpfRunControl = System.Windows.Documents.Run;
-using WpfRowDefinition = System.Windows.Controls.RowDefinition;
-using WpfSingleFileApplication = System.Windows.Forms.Application;
-using WpfScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility;
-using WpfStackPanel = System.Windows.Controls.StackPanel;
-using WpfStackPanelOrientation = System.Windows.Controls.Orientation;
-using WpfStretch = System.Windows.Media.Stretch;
 using WpfStyle = System.Windows.Style;
 using WpfVisibility = System.Windows.Visibility;
-using WpfSystemIcons = System.Drawing.SystemIcons;
-using WpfSystemIconsApplication = System.Drawing.SystemIcons;
-using WpfThickness = System.Windows.Thickness;
-using WpfTextBlock = System.Windows.Controls.TextBlock;
-using WpfTextBox = System.Windows.Controls.TextBox;
 using WpfTimer = System.Windows.Threading.DispatcherTimer;
-using WpfToolTip = System.Windows.Controls.ToolTip;
-using WpfUIElement = System.Windows.UIElement;
-using WpfUserControl = System.Windows.Controls.UserControl;
-using WpfVerticalAlignment = System.Windows.VerticalAlignment;
-using WpfWindow = System.Windows.Window;
-using WpfExpander = System.Windows.Controls.Expander;
-using WpfKeyEventHandler = System.Windows.Input.KeyEventHandler;
-using WpfMouseButtonEventArgs = System.Windows.Input.MouseButtonEventArgs;
-using WpfMouseButtonState = System.Windows.Input.MouseButtonState;
 
 namespace drariZa;
 
 public partial class MainWindow
-{void ApplySidePanelFrame(double width, double labelProgress, double arrowAngle)
+{
+    void ApplySidePanelFrame(double width, double labelProgress, double arrowAngle)
     {
         try { SidePanelColumn.Width = new GridLength(width); } catch { }
 
@@ -131,7 +88,7 @@ public partial class MainWindow
         _sidePanelAnimationTimer.Tick += (_, _) =>
         {
             double elapsedMs = (DateTime.UtcNow - _sidePanelAnimationStartedAt).TotalMilliseconds;
-            const double durationMs = 190;
+            const double durationMs = SidePanelAnimationMs;
 
             double eased = EaseSidePanel(elapsedMs / durationMs);
 
