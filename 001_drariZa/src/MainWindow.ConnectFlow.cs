@@ -594,7 +594,7 @@ public partial class MainWindow : Window
                 }
 
                 Dispatcher.Invoke(() => SetMainStatus("Передаю CONNECT-IP маршрут службе..."));
-                var response = _serviceClient.ConnectIpAsync(metadata, 80000).GetAwaiter().GetResult();
+                var response = _serviceClient.ConnectIpAsync(metadata, WindowsConnectIpStartupBudget.ClientTimeoutMs).GetAwaiter().GetResult();
                 if (response is null)
                 {
                     throw new Exception("Служба drariZa не ответила на CONNECT-IP запуск.");
@@ -615,7 +615,7 @@ public partial class MainWindow : Window
                             OnLog($"[connect-ip] fallback_attempt_selected failure_class={fallback.FailureClass}");
                             SetMainStatus("Запускаю CONNECT-IP...");
                         });
-                        response = _serviceClient.ConnectIpAsync(metadata, 80000).GetAwaiter().GetResult();
+                        response = _serviceClient.ConnectIpAsync(metadata, WindowsConnectIpStartupBudget.ClientTimeoutMs).GetAwaiter().GetResult();
                         if (response is null)
                         {
                             throw new Exception("Служба drariZa не ответила на резервный CONNECT-IP запуск.");
