@@ -609,7 +609,7 @@ public partial class MainWindow
             StatusBlock.Text = "Создаю аккаунт...";
             var response = await _clientApi.RegisterAsync(dlg.Email, dlg.Password, dlg.DisplayName, Environment.MachineName);
             SaveClientAccount(response.AccessToken ?? "", response.User);
-            await RefreshDashboardParityAsync(false);
+            await RefreshDashboardAsync(false);
             ShowHomePage();
             AppDialog.Info(this, "Аккаунт создан", "Аккаунт создан.\n\nБаланс получен с сервера: " + _appSettings.ClientApiBalanceRub.ToString("0.##") + " ₽.\n\nЕсли доступ ещё не активен, пополните баланс и нажмите “Включить”.");
         }

@@ -77,19 +77,19 @@ public partial class MainWindow
         SimpleAccessLineBlock.Text = access;
     }
 
-    private void RenderDashboardParityFromCache()
+    private void RenderDashboardFromCache()
     {
         RenderVpnSessionPlanSummary();
         RenderServerSummary();
         RenderRoutingSummary();
     }
 
-    private async Task RefreshDashboardParityAsync(bool showErrors)
+    private async Task RefreshDashboardAsync(bool showErrors)
     {
         var token = CurrentClientToken();
         if (string.IsNullOrWhiteSpace(token))
         {
-            RenderDashboardParityFromCache();
+            RenderDashboardFromCache();
             return;
         }
 

@@ -103,7 +103,7 @@ namespace drariZa
             RefreshHomeDeviceSelector(Array.Empty<ClientDevice>());
             ApplySafeModeUi();
             UpdateUi();
-            RenderDashboardParityFromCache();
+            RenderDashboardFromCache();
             Dispatcher.BeginInvoke(new Action(async () => {
                 try
                 {
@@ -117,7 +117,7 @@ namespace drariZa
                         await CheckInitialServiceHealthAsync();
                     }
                     await RefreshHomeDevicesFromApiAsync(false);
-                    await RefreshDashboardParityAsync(false);
+                    await RefreshDashboardAsync(false);
                     UpdateUi();
                     if (!SafeRunMode.NoVpnActions)
                     {

@@ -161,7 +161,7 @@ public partial class MainWindow : Window
                 SetMainStatus("Выполняю вход...");
                 var response = await _clientApi.LoginAsync(loginWindow.Email, loginWindow.Password, Environment.MachineName);
                 SaveClientAccount(response.AccessToken ?? "", response.User);
-                await RefreshDashboardParityAsync(false);
+                await RefreshDashboardAsync(false);
                 ShowHomePage();
                 var user = response.User;
                 AppDialog.Info(
