@@ -16,14 +16,14 @@ public partial class MainWindow
         try
         {
             var currentClientToken = CurrentClientToken();
-            var options = devices
+            var sortedDevices = devices
                 .OrderByDescending(IsHomeDeviceActive)
                 .ThenBy(d => BuildHomeDeviceTitle(d))
                 .ToList();
 
             _homeDeviceOptions.Clear();
             _homeDevicePickerOptions.Clear();
-            foreach (var device in options)
+            foreach (var device in sortedDevices)
             {
                 var option = new HomeDeviceOption
                 {
@@ -62,7 +62,7 @@ public partial class MainWindow
                 });
             }
 
-            HomeNoDevicesBlock.Visibility = options.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
+            HomeNoDevicesBlock.Visibility = sortedDevices.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
             HomeNoDevicesBlock.Text = string.IsNullOrWhiteSpace(currentClientToken)
                 ? "Войдите, чтобы увидеть устройства."
                 : "Устройств пока нет.";
