@@ -296,8 +296,8 @@ namespace drariZa
 
             var stack = new StackPanel();
 
-            var topGrid = new StackPanel();
-            topGrid.Children.Add(new TextBlock
+            var topPanel = new StackPanel();
+            topPanel.Children.Add(new TextBlock
             {
                 Text = BuildHomeDeviceTitle(device),
                 Foreground = new SolidColorBrush(Color.FromRgb(238, 247, 255)),
@@ -306,7 +306,7 @@ namespace drariZa
                 TextTrimming = TextTrimming.CharacterEllipsis,
                 TextWrapping = TextWrapping.NoWrap
             });
-            topGrid.Children.Add(new TextBlock
+            topPanel.Children.Add(new TextBlock
             {
                 Text = DeviceStatusLine(device),
                 Foreground = device.IsActive
@@ -317,7 +317,7 @@ namespace drariZa
                 TextWrapping = TextWrapping.NoWrap,
                 Margin = new Thickness(0, 5, 0, 0)
             });
-            stack.Children.Add(topGrid);
+            stack.Children.Add(topPanel);
 
             var actions = new WrapPanel
             {
