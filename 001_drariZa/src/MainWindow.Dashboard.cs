@@ -626,8 +626,8 @@ public partial class MainWindow
             return uri.IsDefaultPort || uri.Port <= 0 ? uri.Host : uri.Host + ":" + uri.Port;
         }
 
-        var firstSeparator = clean.Split(new[] { '/', '\\' }, 2)[0].Trim();
-        return string.IsNullOrWhiteSpace(firstSeparator) ? null : firstSeparator;
+        var hostPart = clean.Split(new[] { '/', '\\' }, 2)[0].Trim();
+        return string.IsNullOrWhiteSpace(hostPart) ? null : hostPart;
     }
 
     private static string? SafeProbeUrl(string? probeUrl)
