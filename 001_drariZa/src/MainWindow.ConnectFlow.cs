@@ -295,10 +295,9 @@ public partial class MainWindow : Window
         var accountLabel = "";
         if (hasClientAuth)
         {
-            var name = string.IsNullOrWhiteSpace(_appSettings.ClientApiDisplayName)
+            accountLabel = string.IsNullOrWhiteSpace(_appSettings.ClientApiDisplayName)
                 ? (_appSettings.ClientApiEmail ?? "")
                 : _appSettings.ClientApiDisplayName;
-            accountLabel = name;
             if (accountLabel.Length > 18) accountLabel = accountLabel[..18].Trim() + "…";
             AccountButton.Content = string.IsNullOrWhiteSpace(accountLabel) ? "Кабинет" : accountLabel;
         }
