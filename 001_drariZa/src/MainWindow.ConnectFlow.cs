@@ -295,10 +295,9 @@ public partial class MainWindow : Window
         var accountLabel = "";
         if (hasClientAuth)
         {
-            var name = string.IsNullOrWhiteSpace(_appSettings.ClientApiDisplayName)
+            accountLabel = string.IsNullOrWhiteSpace(_appSettings.ClientApiDisplayName)
                 ? (_appSettings.ClientApiEmail ?? "")
                 : _appSettings.ClientApiDisplayName;
-            accountLabel = name;
             if (accountLabel.Length > 18) accountLabel = accountLabel[..18].Trim() + "…";
             AccountButton.Content = string.IsNullOrWhiteSpace(accountLabel) ? "Кабинет" : accountLabel;
         }
@@ -594,7 +593,7 @@ public partial class MainWindow : Window
                 }
 
                 Dispatcher.Invoke(() => SetMainStatus("Передаю CONNECT-IP маршрут службе..."));
-                var response = _serviceClient.ConnectIpAsync(metadata, 80000).GetAwaiter().GetResult();
+                var response = _serviceClient.ConnectIpAsync(metadata, WindowsConnectIpStartupBudget.ClientTimeoutMs).GetAwaiter().GetResult();
                 if (response is null)
                 {
                     throw new Exception("Служба drariZa не ответила на CONNECT-IP запуск.");
@@ -615,7 +614,7 @@ public partial class MainWindow : Window
                             OnLog($"[connect-ip] fallback_attempt_selected failure_class={fallback.FailureClass}");
                             SetMainStatus("Запускаю CONNECT-IP...");
                         });
-                        response = _serviceClient.ConnectIpAsync(metadata, 80000).GetAwaiter().GetResult();
+                        response = _serviceClient.ConnectIpAsync(metadata, WindowsConnectIpStartupBudget.ClientTimeoutMs).GetAwaiter().GetResult();
                         if (response is null)
                         {
                             throw new Exception("Служба drariZa не ответила на резервный CONNECT-IP запуск.");

@@ -77,19 +77,19 @@ public partial class MainWindow
         SimpleAccessLineBlock.Text = access;
     }
 
-    private void RenderDashboardParityFromCache()
+    private void RenderDashboardFromCache()
     {
         RenderVpnSessionPlanSummary();
         RenderServerSummary();
         RenderRoutingSummary();
     }
 
-    private async Task RefreshDashboardParityAsync(bool showErrors)
+    private async Task RefreshDashboardAsync(bool showErrors)
     {
         var token = CurrentClientToken();
         if (string.IsNullOrWhiteSpace(token))
         {
-            RenderDashboardParityFromCache();
+            RenderDashboardFromCache();
             return;
         }
 
@@ -626,8 +626,8 @@ public partial class MainWindow
             return uri.IsDefaultPort || uri.Port <= 0 ? uri.Host : uri.Host + ":" + uri.Port;
         }
 
-        var firstSeparator = clean.Split(new[] { '/', '\\' }, 2)[0].Trim();
-        return string.IsNullOrWhiteSpace(firstSeparator) ? null : firstSeparator;
+        var hostPart = clean.Split(new[] { '/', '\\' }, 2)[0].Trim();
+        return string.IsNullOrWhiteSpace(hostPart) ? null : hostPart;
     }
 
     private static string? SafeProbeUrl(string? probeUrl)
